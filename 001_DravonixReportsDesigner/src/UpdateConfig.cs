@@ -1,0 +1,17 @@
+using System;
+using System.Reflection;
+
+namespace Dravonix.Reports.Designer {
+    /// <summary>
+    /// Where the designer looks for newer versions, and which version it is right now.
+    /// </summary>
+    internal static class UpdateConfig {
+        /// <summary>
+        /// Single manifest address shared by the silent, on-demand and manual checks.
+        /// </summary>
+        public static readonly Uri ManifestUri = new("https://downloads.example/updates/report-designer.json");
+
+        /// <summary>Assembly version of this build, e.g. "1.0.0".</summary>
+        public static Version CurrentVersion => typeof(UpdateConfig).Assembly.GetName().Version ?? new Version(1, 0, 0);
+    }
+}

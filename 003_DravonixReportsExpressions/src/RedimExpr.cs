@@ -1,0 +1,12 @@
+namespace Dravonix.Reports.Expressions;
+
+/// <summary>
+/// A `redim [preserve] $Name(N)` statement that changes an array's
+/// length, optionally keeping the existing elements.
+/// </summary>
+public sealed record class RedimExpr(
+	VarExpr Variable,
+	Expr Size,
+	bool Preserve,
+	int Line,
+	int Column) : Expr(Line, Column);

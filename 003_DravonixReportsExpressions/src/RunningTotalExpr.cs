@@ -1,0 +1,12 @@
+using System.Diagnostics.CodeAnalysis;
+
+namespace Dravonix.Reports.Expressions
+{
+    /// <summary>
+    /// Represents a reference to a named running total.
+    /// </summary>
+    /// <param name="Name">The unqualified name of the running total.</param>
+    /// <param name="Line">The one-based line number where the expression starts.</param>
+    /// <param name="Column">The one-based column number where the expression starts.</param>
+    public sealed record RunningTotalExpr(string Name, int Line, int Column) : Expr(Line, Column);
+}
