@@ -112,7 +112,7 @@ internal static class GaugeLayout
             double angle = Math.PI * (1 + from + (to - from) * i / steps);
             points.Add((r + (r - thickness) * Math.Cos(angle), r + (r - thickness) * Math.Sin(angle)));
         }
-        return new LayoutPolygon(cx - r, cy - r, 2 * r, 2 * r, points, color);
+        return new LayoutPolygon(cx - r, cy - r, 2 * r, 2 * r, points, color, null, 0);
     }
 
     // ---- Minigráfico -------------------------------------------------------
@@ -179,7 +179,7 @@ internal static class GaugeLayout
             points.Add((Px(n - 1) - c.X, y + h - c.Y));
             // Prepends the alpha byte 60 in the #AARRGGBB form seen in "#00000000". This expects
             // c.Color to be #RRGGBB.
-            elements.Add(new LayoutPolygon(c.X, c.Y, c.Width, c.Height, points, "#60" + c.Color.TrimStart('#')));
+            elements.Add(new LayoutPolygon(c.X, c.Y, c.Width, c.Height, points, "#60" + c.Color.TrimStart('#'), null, 0));
         }
         // Added after the area polygon, so the line follows it in the element list.
         for (int i = 1; i < n; i++)

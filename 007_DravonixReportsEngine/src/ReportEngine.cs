@@ -23,7 +23,7 @@ public static class ReportEngine
 
         RenderedReport Render(IReadOnlyList<int>? totals, IReadOnlyList<TocEntry>? toc) =>
             new RunState(document, data, options, cancellationToken, totals,
-                filter: filter) { TocEntries = toc }.Execute();
+                linkFilter: filter) { TocEntries = toc }.Execute();
 
         var rendered = Render(null, hasToc ? Array.Empty<TocEntry>() : null);
         if (hasToc)
