@@ -52,6 +52,11 @@ public static class Evaluator
         {
             throw new FormulaException("Valor fuera de rango (por ejemplo, una fecha que no existe).", expr.Line, expr.Column);
         }
+        catch (FormatException)
+        {
+            // A bad format string, as in ToText(x, 'Q').
+            throw new FormulaException("Formato no válido.", expr.Line, expr.Column);
+        }
         catch (ExitLoop ex)
         {
             // An ExitLoop that reaches here was not caught by any EvalFor or EvalWhile. That means

@@ -280,7 +280,7 @@ public static class FormulaParser
                         ExpectKeyword("Do", "Falta 'Do' después de la condición del While.");
                         // The body is a single statement, so several steps need parentheses: While
                         // c Do (a; b).
-                        return new WhileExpr(condition, ParseStatement(), atEnd: false, token.Line, token.Column);
+                        return new WhileExpr(condition, ParseStatement(), CheckAfter: false, token.Line, token.Column);
                     }
 
                     case "DO":
@@ -288,7 +288,7 @@ public static class FormulaParser
                         _pos++;
                         var body = ParseStatement();
                         ExpectKeyword("While", "Falta 'While condición' al final del Do.");
-                        return new WhileExpr(ParseExpression(), body, atEnd: true, token.Line, token.Column);
+                        return new WhileExpr(ParseExpression(), body, CheckAfter: true, token.Line, token.Column);
                     }
 
                     case "EXIT":
@@ -830,10 +830,7 @@ public static class FormulaParser
             // Si el nombre es el de una variable declarada y no lo sigue un paréntesis, gana la variable.
             if (Current.Kind != TokenKind.LeftParen && _variables.TryGetValue(token.Text, out var variable))
             {
-                var readOfVariable = variable.WithPosition();
-                readOfVariable.Line = token.Line;
-                readOfVariable.Column = token.Column;
-                return readOfVariable;
+                return variable with { Line = token.Line, Column = token.Column };
             }
 
             if (Current.Kind == TokenKind.LeftParen)

@@ -600,18 +600,24 @@ public static partial class Functions
         var negative = value < 0;
 
         value = Math.Abs(value);
+        var digits = Math.Clamp(places, 1, 6);
+
+        // The value is rounded half away from zero before it is split, so 25.999 with 2 places
+        // carries into "veintiséis con 00/100". With places 0 no fraction part is written.
+        if (places > 0)
+        {
+            value = Math.Round(value, digits, MidpointRounding.AwayFromZero);
+        }
 
         var entero = (long)decimal.Truncate(value);
         var texto = NumberToWords.Words(entero).ToLowerInvariant();
 
         if (places > 0)
         {
-            var factor = (decimal)Math.Pow(10, Math.Clamp(places, 1, 6));
-            // The fraction is rounded half away from zero, so 25.5 with 2 places gives " con
-            // 50/100" after the words for 25. With places 0 no fraction part is written.
-            var centavos = (long)Math.Round((value - entero) * factor, MidpointRounding.AwayFromZero);
+            var factor = (decimal)Math.Pow(10, digits);
+            var centavos = (long)((value - entero) * factor);
 
-            texto += " con " + centavos.ToString(new string('0', places), CultureInfo.InvariantCulture)
+            texto += " con " + centavos.ToString(new string('0', digits), CultureInfo.InvariantCulture)
                 + "/" + factor.ToString("0", CultureInfo.InvariantCulture);
         }
 

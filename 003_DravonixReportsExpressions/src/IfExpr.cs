@@ -10,7 +10,7 @@ namespace Dravonix.Reports.Expressions;
 /// <param name="Else">The value produced when the condition is false.</param>
 /// <param name="Line">The 1-based line number where the expression begins in the source.</param>
 /// <param name="Column">The 1-based column number where the expression begins in the source.</param>
-public sealed record IfExpr(Expr Condition, Expr Then, Expr Else, Int32 Line, Int32 Column)
+public sealed record IfExpr(Expr Condition, Expr Then, Expr? Else, Int32 Line, Int32 Column)
     : Expr(Line, Column)
 {
 }

@@ -13,7 +13,7 @@ namespace Dravonix.Reports.Expressions;
 public sealed record SelectExpr(
     Expr Subject,
     IReadOnlyList<SelectCase> Cases,
-    Expr Default,
+    Expr? Default,
     Int32 Line,
     Int32 Column)
     : Expr(Line, Column)

@@ -27,8 +27,9 @@ public static class ValueFormatter
 
     public static CultureInfo DefaultCulture { get; } = ResolveDefaultCulture();
 
-    public static string ToText(object? value, string format, CultureInfo culture)
+    public static string ToText(object? value, string? format = null, CultureInfo? culture = null)
     {
+        culture ??= DefaultCulture;
         // Normalizing first limits the switch to decimal, string, bool, DateTime, lists and
         // leftovers.
         value = Normalize(value);
@@ -90,6 +91,8 @@ public static class ValueFormatter
         };
     }
 
+    private static readonly HashSet<string> FalseTexts = new(["false", "no", "falso"], StringComparer.OrdinalIgnoreCase);
+
     public static bool ToBool(object? value)
     {
         value = Normalize(value);
@@ -97,7 +100,8 @@ public static class ValueFormatter
         {
             bool flag => flag,
             decimal number => number != 0,
-            string text => text.Length > 0 && !string.Equals(text, "false", StringComparison.OrdinalIgnoreCase) && text != "0",
+            // "No" and "Falso" are false too, so the text ToText gives a false value reads back as false.
+            string text => text.Length > 0 && text != "0" && !FalseTexts.Contains(text),
             null => false,
             _ => true
         };

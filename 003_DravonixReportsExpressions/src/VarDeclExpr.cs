@@ -20,7 +20,7 @@ public sealed record VarDeclExpr(
     VariableType Type,
     Boolean IsArray,
     String Name,
-    Expr Initial,
+    Expr? Initial,
     Int32 Line,
     Int32 Column)
     : Expr(Line, Column)
