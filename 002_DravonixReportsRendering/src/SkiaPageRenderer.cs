@@ -267,8 +267,8 @@ public static class SkiaPageRenderer
         using var path = new SKPath();
         for (var i = 0; i < polygon.Points.Count; i++)
         {
-            var px = (float)(polygon.X + polygon.Points[i].x) * u;
-            var py = (float)(polygon.Y + polygon.Points[i].y) * u;
+            var px = (float)(polygon.X + polygon.Points[i].X) * u;
+            var py = (float)(polygon.Y + polygon.Points[i].Y) * u;
             if (i == 0) path.MoveTo(px, py); else path.LineTo(px, py);
         }
         path.Close();

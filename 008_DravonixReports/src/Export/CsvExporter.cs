@@ -22,7 +22,7 @@ public static class CsvExporter
         ArgumentNullException.ThrowIfNull(output);
         options ??= new ExportOptions();
 
-        var table = ExportLayout.Table(report, options, includeBands: false);
+        var table = ExportLayout.Table(report, options, picturesAsCells: false);
         // Columns are the sorted union over all rows, so a row missing a cell still gets an empty
         // field there and every line has the same field count.
         var columns = table.Rows.SelectMany(r => r.Cells).Select(c => c.Column).Distinct().Order().ToList();

@@ -7,7 +7,7 @@ namespace Dravonix.Reports.Export;
 /// <summary>Per-page PNG/image export (section 67.2).</summary>
 public static class PngExporter
 {
-    public static void ExportPage(RenderedReport report, int pageIndex, Stream output, int dpi = 150, string watermark = null)
+    public static void ExportPage(RenderedReport report, int pageIndex, Stream output, int dpi = 150, string? watermark = null)
     {
         ArgumentNullException.ThrowIfNull(report);
         ArgumentNullException.ThrowIfNull(output);

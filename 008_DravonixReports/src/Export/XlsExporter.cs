@@ -15,7 +15,7 @@ public static class XlsExporter
         ArgumentNullException.ThrowIfNull(report);
         ArgumentNullException.ThrowIfNull(output);
         options ??= new ExportOptions();
-        var table = ExportLayout.Table(report, options, includePictures: true);
+        var table = ExportLayout.Table(report, options, picturesAsCells: true);
         // Checked before anything is built, so nothing is written to the output when the report is
         // too long.
         if (table.Rows.Count > MaxRows)

@@ -16,7 +16,7 @@ public static class XlsxExporter
         ArgumentNullException.ThrowIfNull(report);
         ArgumentNullException.ThrowIfNull(output);
         options ??= new ExportOptions();
-        var table = ExportLayout.Table(report, options, includePictures: true);
+        var table = ExportLayout.Table(report, options, picturesAsCells: true);
 
         using var workbook = new XLWorkbook();
         // Excel caps sheet names at 31 characters; "Reporte" is used when the name gives nothing
