@@ -505,7 +505,7 @@ internal sealed class RunState
             // is an error.
             var keyText = heads.Select(h => h.GroupBy).FirstOrDefault(g => !string.IsNullOrWhiteSpace(g))
                           ?? throw new ReportException($"El encabezado de grupo de nivel {level} no indica por qué campo agrupa.", null);
-            var order = heads.Select(h => h.GroupOrder).FirstOrDefault(o => o != GroupOrder.Detail);
+            var order = heads.Select(h => h.GroupOrder).FirstOrDefault();
             var dates = heads.Select(h => h.DateGrouping).FirstOrDefault(d => d != DateGrouping.None);
             var withSort = heads.FirstOrDefault(h => h.GroupSort != GroupSortMode.Natural);
             var nameText = heads.Select(h => h.GroupNameFormula).FirstOrDefault(f => !string.IsNullOrWhiteSpace(f));
@@ -652,7 +652,7 @@ internal sealed class RunState
         for (var level = 0; level < _groups.Count; level++)
         {
             firstSeen[level] = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
-            if (_groups[level].Order != GroupOrder.Ascending) continue;
+            if (_groups[level].Order != GroupOrder.Detail) continue;
             foreach (var item in items)
                 firstSeen[level].TryAdd(GroupKeyText(item.Keys, level), item.Index);
         }
@@ -669,7 +669,7 @@ internal sealed class RunState
                     : _groups[g].Order switch
                     {
                         GroupOrder.Descending => -Evaluator.Compare(a.Keys[g], b.Keys[g], Culture),
-                        GroupOrder.Ascending => firstSeen[g][GroupKeyText(a.Keys, g)]
+                        GroupOrder.Detail => firstSeen[g][GroupKeyText(a.Keys, g)]
                             .CompareTo(firstSeen[g][GroupKeyText(b.Keys, g)]),
                         _ => Evaluator.Compare(a.Keys[g], b.Keys[g], Culture),
                     };
@@ -1733,7 +1733,7 @@ internal sealed class RunState
             for (var c = 0; c < widths.Count; c++)
             {
                 var raw = c < row.Cells.Count ? row.Cells[c] : string.Empty;
-                var style = table.Style.Clone();
+                var style = table.Style?.Clone() ?? new TextStyle();
                 if (raw.StartsWith('>')) { style.Align = TextAlign.Right; raw = raw[1..]; }
                 else if (raw.StartsWith('^')) { style.Align = TextAlign.Center; raw = raw[1..]; }
                 if (header) style.Bold = true;
