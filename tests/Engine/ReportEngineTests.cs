@@ -323,7 +323,8 @@ public class ReportEngineTests
         Assert.Equal(["Centro", "90", "75", "165"], texts.SkipWhile(t => t != "Centro").Take(4));
         Assert.Equal(["Total", "255", "210", "465"], texts.SkipWhile(t => t != "Sur").Skip(4).Take(4));
         // Chart: the two biggest regions, then "Otros".
-        Assert.Contains("Otros", texts);
+        var otros = texts.IndexOf("Otros");
+        Assert.Equal(["Centro", "Norte", "Otros"], texts[(otros - 2)..(otros + 1)]);
         // Gauge: two arcs and the value; sparkline: one area under its line.
         var polygons = report.Pages[0].Elements.OfType<LayoutPolygon>().ToList();
         Assert.Equal(3, polygons.Count);
