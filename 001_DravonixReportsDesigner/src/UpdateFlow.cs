@@ -39,7 +39,7 @@ namespace Dravonix.Reports.Designer {
         /// Checks for a newer version without honoring a version the user skipped before.
         /// </summary>
         public static Task<UpdateInfo?> CheckNowAsync() {
-            return new UpdateChecker(Http, UpdateConfig.ManifestUri).CheckAsync(UpdateConfig.CurrentVersion);
+            return new UpdateChecker(Http, UpdateConfig.ManifestUri).CheckAsync(UpdateConfig.CurrentVersion, skippedVersion: null);
         }
 
         /// <summary>

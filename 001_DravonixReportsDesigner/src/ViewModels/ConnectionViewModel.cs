@@ -92,13 +92,13 @@ public partial class ConnectionViewModel : ObservableObject
         DbEngine.MySql => L.T("Detecta MySQL y MariaDB automáticamente."),
         DbEngine.PostgreSql => L.T("Muestra esquemas, tablas y vistas."),
         DbEngine.Oracle => L.T("Proveedor administrado: no hace falta instalar el cliente de Oracle. Conecta por host:puerto/servicio."),
-        DbEngine.Sybase => L.T("Para sistemas heredados. Convierte el juego de caracteres al leer."),
-        DbEngine.IbmI => L.T("Requiere «IBM i Access ODBC Driver» (Windows o Linux). Las bibliotecas se muestran como esquemas y los campos CCSID 65535 se convierten a texto."),
+        DbEngine.SybaseAse => L.T("Para sistemas heredados. Convierte el juego de caracteres al leer."),
+        DbEngine.Db2ForI => L.T("Requiere «IBM i Access ODBC Driver» (Windows o Linux). Las bibliotecas se muestran como esquemas y los campos CCSID 65535 se convierten a texto."),
         DbEngine.Odbc => L.T("Para motores sin proveedor nativo. En Linux requiere unixODBC y el controlador del motor."),
         DbEngine.Sqlite => L.T("Se abre en solo lectura."),
         DbEngine.Access => L.T("Solo en Windows: requiere el motor Access Database Engine."),
-        DbEngine.Excel => L.T("Excel: la consulta es el nombre de la hoja. CSV: detecta el separador y los números."),
-        DbEngine.Json => L.T("JSON de ejemplo para diseñar. En producción los datos los entrega tu app con SetDataSource."),
+        DbEngine.ExcelCsv => L.T("Excel: la consulta es el nombre de la hoja. CSV: detecta el separador y los números."),
+        DbEngine.DotNetObjects => L.T("JSON de ejemplo para diseñar. En producción los datos los entrega tu app con SetDataSource."),
         _ => string.Empty,
     };
 
@@ -151,7 +151,7 @@ public partial class ConnectionViewModel : ObservableObject
             new("User", L.T("Usuario"), string.Empty, false, false, null, null),
             new("Password", L.T("Contraseña"), string.Empty, true, false, null, null),
         ],
-        DbEngine.Sybase =>
+        DbEngine.SybaseAse =>
         [
             new("Server", L.T("Host"), "localhost", false, false, null, null),
             new("Port", L.T("Puerto"), "5000", false, false, null, null),
@@ -160,7 +160,7 @@ public partial class ConnectionViewModel : ObservableObject
             new("User", L.T("Usuario"), string.Empty, false, false, null, null),
             new("Password", L.T("Contraseña"), string.Empty, true, false, null, null),
         ],
-        DbEngine.IbmI =>
+        DbEngine.Db2ForI =>
         [
             new("Server", L.T("Sistema (IP o nombre)"), string.Empty, false, false, null, null),
             new("Library", L.T("Bibliotecas (separadas por coma)"), "QGPL", false, false, null, null),
@@ -186,11 +186,11 @@ public partial class ConnectionViewModel : ObservableObject
             new("File", "Archivo .mdb / .accdb", string.Empty, false, true, null, null),
             new("Password", L.T("Contraseña del archivo (opcional)"), string.Empty, true, false, null, null),
         ],
-        DbEngine.Excel =>
+        DbEngine.ExcelCsv =>
         [
             new("File", "Archivo .xlsx / .csv", string.Empty, false, true, null, null),
         ],
-        DbEngine.Json =>
+        DbEngine.DotNetObjects =>
         [
             new("File", L.T("Archivo JSON de ejemplo"), string.Empty, false, true, null, null),
         ],
@@ -225,7 +225,7 @@ public partial class ConnectionViewModel : ObservableObject
     private void WarnIfNoDb2Driver()
     {
         // This overwrites whatever status is shown, and only for IBM i when no driver is found.
-        if (SelectedEngine?.Info.Engine == DbEngine.IbmI && OdbcDrivers.FindIbmI() == null)
+        if (SelectedEngine?.Info.Engine == DbEngine.Db2ForI && OdbcDrivers.FindIbmI() == null)
         {
             Status = OdbcDrivers.MissingIbmIMessage();
             StatusIsError = true;
@@ -490,12 +490,12 @@ public partial class ConnectionViewModel : ObservableObject
         [DbEngine.MySql] = "#00618A",
         [DbEngine.PostgreSql] = "#2F5D8A",
         [DbEngine.Oracle] = "#A1361B",
-        [DbEngine.Sybase] = "#1A6A5A",
-        [DbEngine.IbmI] = "#1F4E8C",
+        [DbEngine.SybaseAse] = "#1A6A5A",
+        [DbEngine.Db2ForI] = "#1F4E8C",
         [DbEngine.Odbc] = "#4A5568",
         [DbEngine.Sqlite] = "#0F5A7A",
         [DbEngine.Access] = "#8E2A3A",
-        [DbEngine.Excel] = "#1D6B3A",
-        [DbEngine.Json] = "#5A3E9B",
+        [DbEngine.ExcelCsv] = "#1D6B3A",
+        [DbEngine.DotNetObjects] = "#5A3E9B",
     };
 }

@@ -49,10 +49,10 @@ public partial class LinkTablesViewModel : ObservableObject
     private ReportConnection? Connection => _document.Connections.FirstOrDefault(c => c.Name == SelectedConnection);
 
     /// <summary>
-    /// The engine text must parse as a DbEngine. Yaml and Dravonix engines are left out.
+    /// The engine text must parse as a DbEngine. File and object engines are left out.
     /// </summary>
     private static bool IsDatabase(ReportConnection c)
-        => Enum.TryParse<DbEngine>(c.Engine, out var e) && e is not (DbEngine.Yaml or DbEngine.Dravonix);
+        => Enum.TryParse<DbEngine>(c.Engine, out var e) && !DbEngineCatalog.Get(e).IsFileOrObject;
 
     // ---------------------------------------------------------------- cargar tablas
 
@@ -96,7 +96,7 @@ public partial class LinkTablesViewModel : ObservableObject
             if (!sql.StartsWith("SELECT * FROM ", StringComparison.OrdinalIgnoreCase))
                 throw new NotSupportedException(L.T("Este origen no admite vincular tablas con SQL."));
 
-            var data = await provider.QueryAsync(connection, CredentialStore.Get(connection.Id), sql, new Dictionary<string, object>(), limit: 1);
+            var data = await provider.QueryAsync(connection, CredentialStore.Get(connection.Id), sql, new Dictionary<string, object>(), maxRows: 1);
             var columns = data.Columns.Cast<System.Data.DataColumn>().Select(c => c.ColumnName).ToList();
 
             // The alias comes from the current count, so the third table added gets "t3".
@@ -256,7 +256,7 @@ public partial class LinkTablesViewModel : ObservableObject
 
         await RunAsync(async () =>
         {
-            var data = await DataProviders.For(connection).QueryAsync(connection, CredentialStore.Get(connection.Id), Sql, new Dictionary<string, object>(), limit: 50);
+            var data = await DataProviders.For(connection).QueryAsync(connection, CredentialStore.Get(connection.Id), Sql, new Dictionary<string, object>(), maxRows: 50);
             Status = L.F("Consulta correcta · {0} campos · {1} fila(s) de muestra.", data.Columns.Count, data.Rows.Count);
             StatusIsError = false;
         });
@@ -276,7 +276,7 @@ public partial class LinkTablesViewModel : ObservableObject
         await RunAsync(async () =>
         {
             // Sin LIMIT, el combinado manda el join entero; con 1 alcanza para saber qué campos salen.
-            var data = await DataProviders.For(connection).QueryAsync(connection, CredentialStore.Get(connection.Id), Sql, new Dictionary<string, object>(), limit: 1);
+            var data = await DataProviders.For(connection).QueryAsync(connection, CredentialStore.Get(connection.Id), Sql, new Dictionary<string, object>(), maxRows: 1);
 
             var name = ConnectionViewModel.SafeName(string.IsNullOrWhiteSpace(SourceName) ? "Datos" : SourceName);
             // An existing data source with the same name, in any case, is replaced.

@@ -91,7 +91,7 @@ public partial class MainWindowViewModel : ObservableObject
                 report.UseSavedData = UseSavedDataInPreview && snapshot.SavedData is { Count: > 0 };
                 // Inserting at index 0 changes only the copied document, so the user's click-sort
                 // outranks the saved sort fields and never reaches Document.
-                if (_previewSort is { } sort) snapshot.SortFields.Insert(0, new SortField { Field = sort.Field, Descending = sort.Descending });
+                if (_previewSort is { } sort) snapshot.SortFields.Insert(0, new SortField { Field = sort.Field, Descending = sort.Desc });
                 var rendered = report.Run();
                 lastRendered = rendered;
                 lastReport = report;
@@ -458,8 +458,8 @@ public partial class MainWindowViewModel : ObservableObject
                      ?? Document.DataSources.FirstOrDefault(d => d.Fields.Count > 0);
         if (source is null) return ("Datos.Categoria", null, "Datos.Monto");
 
-        var texts = source.Fields.Where(f => !IsNumeric(f.Type)).ToList();
-        var numbers = source.Fields.Where(f => IsNumeric(f.Type)).ToList();
+        var texts = source.Fields.Where(f => !IsNumericType(f.Type)).ToList();
+        var numbers = source.Fields.Where(f => IsNumericType(f.Type)).ToList();
 
         // La categoría es el primer campo de texto; la serie, el segundo (si lo hay).
         var category = texts.FirstOrDefault() ?? source.Fields[0];
@@ -493,7 +493,7 @@ public partial class MainWindowViewModel : ObservableObject
         // The new control uses the most recently added formula.
         var m = new FormulaControl { FormulaName = Document.Formulas[^1].Name };
         m.Width = 60; m.Height = 5;
-        Insert(m, "frm", edit: true);
+        Insert(m, "frm");
     }
 
     [RelayCommand] private void InsertSpecial() { var m = new SpecialFieldControl { Field = SpecialField.PageNumber}; m.Width = 30; m.Height = 5; Insert(m, "esp"); }

@@ -5,12 +5,9 @@ using CommunityToolkit.Mvvm.Input;
 using Dravonix.Reports.Core;
 using Dravonix.Reports.Designer.Controls;
 using Dravonix.Reports.Designer.Localization;
-using Dravonix.Reports.Designer.Rendering;
 using Dravonix.Reports.Designer.Services;
 using Dravonix.Reports.Designer.Skins;
-using Dravonix.Reports.Designer.Updater;
 using Dravonix.Reports.Updater;
-using Dravonix.Reports.Updater.Wpf;
 
 namespace Dravonix.Reports.Designer.ViewModels;
 

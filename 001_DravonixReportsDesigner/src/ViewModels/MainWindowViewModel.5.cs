@@ -8,7 +8,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Dravonix.Reports.Core;
 using Dravonix.Reports.Data;
-using Dravonix.Reports.Designer.Dialogs;
 using Dravonix.Reports.Designer.Services;
 using Dravonix.Reports.Engine;
 using Dravonix.Reports.Expressions;
@@ -262,7 +261,7 @@ public partial class MainWindowViewModel : ObservableObject
     /// <summary>
     /// This pushes no undo entry and does not mark the document dirty.
     /// </summary>
-    public void RenameStyleReferences(string oldName, string newName)
+    public void RenameStyleReferences(string oldName, string? newName)
     {
         foreach (var control in Document.Bands.SelectMany(b => b.Controls).OfType<TextualControl>()
                      .Where(c => string.Equals(c.StyleName, oldName, StringComparison.OrdinalIgnoreCase)))

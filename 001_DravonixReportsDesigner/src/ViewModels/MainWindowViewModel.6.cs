@@ -6,7 +6,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Dravonix.Reports.Core;
 using Dravonix.Reports.Data;
-using Dravonix.Reports.Designer.Dialogs;
 using Dravonix.Reports.Designer.Localization;
 using Dravonix.Reports.Expressions;
 using Dravonix.Reports.Export;
@@ -20,22 +19,9 @@ namespace Dravonix.Reports.Designer.ViewModels;
 /// </summary>
 public partial class MainWindowViewModel : ObservableObject
 {
-    /// <summary>Indica si hay una exportación en curso.</summary>
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(IsBusy))]
-    private bool _isExporting = false;
     /// <summary>Texto que se muestra mientras el diseñador está ocupado.</summary>
     [ObservableProperty]
     private string _busyText = L.T("Trabajando...");
-    /// <summary>Aviso de la vista preliminar.</summary>
-    [ObservableProperty]
-    private string _previewNotice = "";
-    /// <summary>Alertas de la vista preliminar.</summary>
-    [ObservableProperty]
-    private string _previewAlerts = "";
-    /// <summary>Indica si la vista preliminar usa los datos guardados con el informe.</summary>
-    [ObservableProperty]
-    private bool _useSavedDataInPreview = false;
     /// <summary>Factor de zoom.</summary>
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(ZoomText))]
@@ -50,55 +36,22 @@ public partial class MainWindowViewModel : ObservableObject
     /// <summary>Posición del puntero en la regla.</summary>
     [ObservableProperty]
     private string _pointerText = "";
-    /// <summary>Herramienta activa de la caja de herramientas (<c>null</c> equivale al puntero).</summary>
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(ActiveToolText))]
-    private ToolboxItem? _activeTool;
     /// <summary>Filtro de texto aplicado a la caja de herramientas.</summary>
     [ObservableProperty]
     private string _toolboxFilter = "";
     /// <summary>Campo por el que se ordena la vista preliminar.</summary>
     [ObservableProperty]
     private string _previewSortField = "";
-    /// <summary>Indica si el orden de la vista preliminar es descendente.</summary>
-    [ObservableProperty]
-    private bool _previewSortDescending = false;
     /// <summary>Indica si está abierta la barra lateral de la vista preliminar.</summary>
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(ShowPreviewSidebar))]
     private bool _isPreviewSidebarOpen = true;
-    /// <summary>Grupo de datos seleccionado en el índice (al elegirlo, la vista preliminar va a la página del grupo).</summary>
-    [ObservableProperty]
-    private PreviewGroupNode? _selectedPreviewGroup;
-    /// <summary>Resultado de búsqueda seleccionado (al elegirlo, la vista preliminar va a su página).</summary>
-    [ObservableProperty]
-    private PreviewSearchHit? _selectedSearchHit;
     /// <summary>Texto buscado en la vista preliminar.</summary>
     [ObservableProperty]
     private string _previewSearchText = "";
-    /// <summary>Estado de la búsqueda.</summary>
-    [ObservableProperty]
-    private string _searchStatus = "";
-    /// <summary>Título de la ruta de drill-through abierta.</summary>
-    [ObservableProperty]
-    private string _drillTitle = "";
-    /// <summary>Indica si se diseña con datos de muestra.</summary>
-    [ObservableProperty]
-    private bool _designWithData = ReportDesignerSettings.DefaultDesignWithData;
-    /// <summary>Texto de ayuda de la propiedad seleccionada.</summary>
-    [ObservableProperty]
-    private string _propertyHelp = "";
-    /// <summary>Separación entre líneas de la retícula y de ajuste, en milímetros.</summary>
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(GridMm))]
-    [NotifyPropertyChangedFor(nameof(GridSizeText))]
-    private double _gridSizeMm = DefaultGridSizeMm;
     /// <summary>Indica si se ajusta también a las guías.</summary>
     [ObservableProperty]
     private bool _snapToGuides = ReportDesignerSettings.DefaultSnapToGuides;
-    /// <summary>Nodo seleccionado en el árbol de la estructura del informe.</summary>
-    [ObservableProperty]
-    private ReportTreeNode? _reportTreeSelection;
 
     partial void OnIsExplorerOpenChanged(bool value)
     {

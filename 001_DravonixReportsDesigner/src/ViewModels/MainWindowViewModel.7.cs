@@ -30,42 +30,7 @@ public partial class MainWindowViewModel : ObservableObject
         new(ExportFormat.Image, L.T("Imagen (PNG, todas las páginas)"), "IMG", "#EF4444", ".png"),
     ];
 
-    [RelayCommand] private void GroupIntoPanel() => Designer?.GroupSelectionIntoPanel();
-    [RelayCommand] private void Ungroup() => Designer?.UngroupSelection();
-    /// <summary>
-    /// Without a designer, the command returns a completed task so awaiting it never sees null.
-    /// </summary>
-    [RelayCommand] private Task CopyAsync() => Designer?.CopyAsync() ?? Task.CompletedTask;
-    [RelayCommand] private Task CutAsync() => Designer?.CutAsync() ?? Task.CompletedTask;
-    [RelayCommand] private Task PasteAsync() => Designer?.PasteAsync() ?? Task.CompletedTask;
-    [RelayCommand] private void Duplicate() => Designer?.Duplicate();
-    [RelayCommand] private void SelectAll() => Designer?.SelectAll();
-    [RelayCommand] private void Escape() => Designer?.ClearSelection();
-    [RelayCommand] private void CopyFormat() => CopyFormatting();
-    [RelayCommand] private void PasteFormat() => PasteFormatting();
-    [RelayCommand] private Task InsertSubreportAsync() => InsertSubreportAsync(Designer?.SelectedBand);
-
-    [RelayCommand] private void TogglePreviewSidebar() => IsPreviewSidebarOpen = !IsPreviewSidebarOpen;
-    [RelayCommand] private void FindInPreview() { }
-    /// <summary>
-    /// A null node, such as when no command parameter is bound, does nothing.
-    /// </summary>
-    [RelayCommand] private Task DrillDownAsync(PreviewGroupNode? node) => node is null ? Task.CompletedTask : DrillDownAsync(node.Value);
-    [RelayCommand] private Task BackFromDrillAsync() => GoBackFromDrillAsync();
-
-    // Explorer → page integration: clicking "Reporte" (Datos node) activates this report; right-click "Seleccionar reporte para la página".
-    [RelayCommand] private void SelectReport() => ActivateMainSource();
-
-    // Right-click context menus for the onscreen grid: ordering fields, running totals and user
-    // functions (custom functions) — same building blocks the Expert used. Each applies to the
-    // selected text/number control.
-    [RelayCommand] private void AddSortField() => AddSortFieldPrompt();
-    [RelayCommand] private void AddRunningTotal() => AddRunningTotalPrompt();
-    [RelayCommand] private void AddCustomFunction() => AddCustomFunctionPrompt();
-    [RelayCommand] private void CreateStyleFromSelection() => CreateStyleFromSelectionPrompt();
-    [RelayCommand] private void AddAlert() => AddAlertPrompt();
-
-    [RelayCommand] private void AddSqlExpression() => AddSqlExpressionPrompt();
+    [RelayCommand] private Task InsertSubreportAsync() => InsertSubreportAsync(SelectedBand);
 
     private static readonly double[] ZoomSteps = [0.5, 0.75, 1.0, 1.25, 1.5, 2.0, 3.0, 4.0];
 
@@ -75,13 +40,6 @@ public partial class MainWindowViewModel : ObservableObject
         || type.Contains("number", StringComparison.OrdinalIgnoreCase) || type.Contains("single", StringComparison.OrdinalIgnoreCase);
 
     private bool IsMainSource(ReportDataSourceDef d) => d.Name == Document.MainDataSource;
-
-    /// <summary>
-    /// Rounds to the nearest multiple of GridMm. With a 5 mm grid, 12.6 becomes 15 and 12.4 becomes
-    /// 10. Math.Round rounds midpoints to even, so 12.5 becomes 10 and 17.5 becomes 20. A GridMm of
-    /// zero gives NaN.
-    /// </summary>
-    private double Snap(double mm) => Math.Round(mm / GridMm) * GridMm;
 
     private bool IsMainDataSource(ReportDataSourceDef d) => d.Name == Document.MainDataSource;
 

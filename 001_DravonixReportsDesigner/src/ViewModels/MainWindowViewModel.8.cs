@@ -8,12 +8,10 @@ using CommunityToolkit.Mvvm.Input;
 using Dravonix.Licencias.Cliente;
 using Dravonix.Reports.Core;
 using Dravonix.Reports.Data;
-using Dravonix.Reports.Designer.Updates;
 using Dravonix.Reports.Designer.Localization;
 using Dravonix.Reports.Engine;
 using Dravonix.Reports.Expressions;
 using Dravonix.Reports.Export;
-using Dravonix.Reports.Export.Libre;
 using Dravonix.Reports.Rendering;
 
 namespace Dravonix.Reports.Designer.ViewModels;
@@ -45,6 +43,7 @@ public partial class MainWindowViewModel : ObservableObject
 
     /// <summary>Quita del reporte la fuente de datos del nodo del explorador, tras confirmarlo. Si ninguna otra fuente
     /// usa su conexión, también se quita la conexión; si era la fuente principal, pasa a serlo la primera que quede.</summary>
+    [RelayCommand]
     public async Task RemoveDataSourceAsync(ExplorerNode? node)
     {
         if (node is null || node.Kind != ExplorerNodeKind.DataSource || node.Value is null || Dialogs is null)

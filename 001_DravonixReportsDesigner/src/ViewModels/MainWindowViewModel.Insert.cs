@@ -60,7 +60,7 @@ public partial class MainWindowViewModel
         }
         // Expanded so the pasted controls are visible once selected.
         band.IsCollapsed = false;
-        SelectControls(added, additive: false, anchor: band);
+        SelectControls(added, additive: false, band: band);
         MarkDirty();
         SelectedTabIndex = 0;
         StatusText = L.F("{0}: {1} control(es) en {2}.", verb, added.Count, band.Title)

@@ -214,7 +214,7 @@ public partial class MainWindowViewModel
         // data fields.
         var control = new FieldControl { Source = "#" + item.Model.Name, Width = 30, Height = 5 };
         control.Style = new TextStyle { Align = TextAlign.Right };
-        Insert(control, "acu", jumpToProperties: false);
+        Insert(control, "acu");
     }
 
     /// <summary>Fuente marcada como principal o, si no la hay, la primera.</summary>

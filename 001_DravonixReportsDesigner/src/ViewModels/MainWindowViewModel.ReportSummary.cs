@@ -107,7 +107,7 @@ public partial class MainWindowViewModel
         }
 
         band.IsCollapsed = false;
-        SelectControls(added, replace: false, focus: band);
+        SelectControls(added, additive: false, band: band);
         MarkDirty();
         SelectedTabIndex = 0;
         var remaining = source.Fields.Count - fields.Count;

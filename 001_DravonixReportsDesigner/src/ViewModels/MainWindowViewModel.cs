@@ -3,17 +3,10 @@ using System.Collections.Generic;
 using Avalonia.Media;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Dravonix.Reports.Core.Layout;
-using Dravonix.Reports.Core.Model;
-using Dravonix.Reports.Core.Serialization;
+using Dravonix.Reports.Core;
 using Dravonix.Reports.Data;
-using Dravonix.Reports.Data.Providers;
 using Dravonix.Reports.Designer.Services;
 using Dravonix.Reports.Engine;
-using Dravonix.Reports.Engine.Expressions;
-using Dravonix.Reports.Engine.Layout;
-using Dravonix.Reports.Expressions.Ast;
-using Dravonix.Reports.Expressions.Parsing;
 using Lic = Dravonix.Licencias.Cliente;
 
 namespace Dravonix.Reports.Designer.ViewModels;

@@ -192,7 +192,7 @@ public partial class ParameterInput : ObservableObject
                 throw new FormatException(L.T("El «desde» es mayor que el «hasta»."));
             }
 
-            return new RangeValue(from, to, LeftClosed: true, RightClosed: true);
+            return new RangeValue(from, to, IncludeFrom: true, IncludeTo: true);
         }
 
         if (IsBoolean)

@@ -4,8 +4,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Dravonix.Reports.Core;
 using Dravonix.Reports.Data;
-using Dravonix.Reports.Designer.Dialogs;
-using Dravonix.Reports.Designer.Updates;
 using Dravonix.Reports.Designer.Localization;
 using Dravonix.Reports.Engine;
 

@@ -9,7 +9,6 @@ using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Dravonix.Reports.Designer.Localization;
 using Dravonix.Reports.Designer.Skins;
-using Dravonix.Reports.Designer.Updates;
 using Dravonix.Reports.Designer.ViewModels;
 using Dravonix.Reports.Rendering;
 

@@ -10,8 +10,6 @@ using Avalonia.Markup.Xaml;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
-using Dravonix.Reports.Data.Sql;
-using Dravonix.Reports.Designer.Theming;
 
 namespace Dravonix.Reports.Designer.Views;
 

@@ -9,7 +9,7 @@ namespace Dravonix.Reports.Designer.Views;
 /// the report's selected tables, the links (relations) between them and the resulting query on the right.
 /// Closes with the boolean result raised through <see cref="LinkTablesViewModel.CloseRequested"/>.
 /// </summary>
-public class LinkTablesWindow : Window
+public partial class LinkTablesWindow : Window
 {
     public LinkTablesWindow()
     {
@@ -25,12 +25,4 @@ public class LinkTablesWindow : Window
             vm.CloseRequested += (_, result) => Close(result);
     }
 
-    /// <summary>
-    /// With false the markup is never loaded, so the window has no content.
-    /// </summary>
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml)
-            global::Avalonia.Markup.Xaml.AvaloniaXamlLoader.Load(this);
-    }
 }

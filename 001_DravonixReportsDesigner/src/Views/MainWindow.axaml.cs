@@ -337,7 +337,7 @@ public partial class MainWindow : Window, IDesignerDialogs
             return;
         // Handled is set before awaiting, so the press is consumed even while the link opens.
         e.Handled = true;
-        await vm.OpenPreviewLinkAsync(link);
+        await vm.FollowPreviewLinkAsync(link);
     }
 
     /// <summary>Cursor de mano sobre los objetos enlazados: la página Image no tiene Cursor propio.</summary>
@@ -438,7 +438,7 @@ public partial class MainWindow : Window, IDesignerDialogs
                     Icon = new FileBadge(choice.Label, choice.Color),
                 };
                 // Each item runs the exporter of its own catalog entry.
-                item.Click += (_, _) => ViewModel?.ExportCommand.Execute(choice.Exporter);
+                item.Click += (_, _) => ViewModel?.ExportCommand.Execute(choice);
                 items.Add(item);
             }
             items.Add(new Separator());

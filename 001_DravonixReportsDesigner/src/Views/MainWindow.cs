@@ -184,7 +184,7 @@ public partial class MainWindow : Window, IDesignerDialogs
     private void OnRemoveSource(object? sender, RoutedEventArgs e)
     {
         if (sender is StyledElement { DataContext: ExplorerNode node } && ViewModel is not null)
-            ViewModel.RemoveSourceCommand.Execute(node);
+            ViewModel.RemoveDataSourceCommand.Execute(node);
     }
 
     public Task ShowAboutAsync() => new AboutWindow().ShowDialog(this);
@@ -230,8 +230,7 @@ public partial class MainWindow : Window, IDesignerDialogs
                 Header = target.Title,
                 Icon = new Dravonix.Reports.Designer.Controls.FileBadge(target.Label, target.Color, 20),
             };
-            // The format key sent to the command is the badge label in lower case.
-            menu.Click += (_, _) => ViewModel?.ExportFormatCommand.Execute(target.Label.ToLowerInvariant());
+            menu.Click += (_, _) => ViewModel?.ExportCommand.Execute(target);
             items.Add(menu);
         }
         items.Add(new Separator());

@@ -5,7 +5,7 @@ using Dravonix.Reports.Designer.ViewModels;
 
 namespace Dravonix.Reports.Designer.Views;
 
-public class ParameterPromptWindow : Window
+public partial class ParameterPromptWindow : Window
 {
     public ParameterPromptWindow()
     {
@@ -24,9 +24,4 @@ public class ParameterPromptWindow : Window
         }
     }
 
-    [System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml) AvaloniaXamlLoader.Load(this);
-    }
 }

@@ -1,0 +1,36 @@
+namespace Dravonix.Reports.Designer.ViewModels;
+
+/// <summary>Las herramientas de la caja de controles, en el orden en que la caja las muestra.</summary>
+public enum ToolKind
+{
+    None,
+    Pointer,
+    Text,
+    Field,
+    Formula,
+    Special,
+    Barcode,
+    QrCode,
+    Image,
+    CheckBox,
+    CharacterComb,
+    Line,
+    Box,
+    Shape,
+    PageBreak,
+    Table,
+    Chart,
+    CrossTab,
+    Map,
+    DetailReport,
+    Subreport,
+    Panel,
+    CrossBandBox,
+    CrossBandLine,
+    Gauge,
+    Sparkline,
+    RichText,
+    PdfContent,
+    PdfSignature,
+    TableOfContents,
+}
