@@ -48,7 +48,7 @@ public sealed class ExcelCsvProvider : IReportDataProvider
         ReportConnection connection,
         string password,
         string query,
-        IReadOnlyDictionary<string, object> parameters,
+        IReadOnlyDictionary<string, object?> parameters,
         int? maxRows = null,
         CancellationToken cancellationToken = default)
     {
