@@ -1504,7 +1504,7 @@ internal sealed class RunState
                         };
                 }
             }
-            catch (FormulaException e)
+            catch (Exception e) when (e is FormulaException or FormatException)
             {
                 throw new ReportException($"Error en el control '{ctl.Name}' de la banda '{band.Name}': {e.Message}", e);
             }
@@ -1696,7 +1696,7 @@ internal sealed class RunState
             return ValueFormatter.ToText(value,
                 string.IsNullOrEmpty(format) ? null : format, Culture);
         }
-        catch (FormulaException) { return original; }
+        catch (Exception e) when (e is FormulaException or FormatException) { return original; }
     }
 
     // ============================================================

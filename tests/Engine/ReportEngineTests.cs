@@ -440,5 +440,12 @@ public class ReportEngineTests
         var map = Doc(B(BandKind.ReportFooter, new MapControl { Name = "mapa", MapName = "Luna", RegionField = "Ventas.Region", ValueField = "Ventas.Monto" }));
         Assert.Equal("El mapa 'mapa' usa «Luna», que no existe. Mapas: Mundo, Centroamérica.",
             Assert.Throws<ReportException>(() => Run(map, Ventas(1))).Message);
+
+        // A bad format: in a text it stays as written; on a field it names the control.
+        Assert.Contains("{Ventas.Monto:Q}", Texts(Run(Doc(B(BandKind.Detail, T("{Ventas.Monto:Q}"))), Ventas(1))));
+        var badField = F("Ventas.Monto");
+        badField.Style.Format = "Q";
+        Assert.StartsWith("Error en el control 'fVentas.Monto'",
+            Assert.Throws<ReportException>(() => Run(Doc(B(BandKind.Detail, badField)), Ventas(1))).Message);
     }
 }
