@@ -102,9 +102,9 @@ public partial class AboutWindow : Window
     // ---- update check (OPTIONAL: never runs on its own) ---------------------
 
     [SuppressMessage("AsyncUsage.CSharpSquid.AvoidAsyncVoid", "S3168:void methods should not be async",
-        Justification = "Avalonia checked-event handler; CheckAsync never throws.")]
-    private async void OnCheckUpdates(object? sender, RoutedEventArgs e)
-        => await CheckAsync();
+        Justification = "Avalonia checked-event handler; CheckUpdatesAsync never throws.")]
+    private void OnCheckUpdates(object? sender, RoutedEventArgs e)
+        => CheckUpdatesAsync();
 
     [SuppressMessage("AsyncUsage.CSharpSquid.AvoidAsyncVoid", "S3168:void methods should not be async",
         Justification = "Avalonia checked-event handler; clipboard write.")]

@@ -10,6 +10,7 @@ using Avalonia.Markup.Xaml;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
+using Path = Avalonia.Controls.Shapes.Path;
 
 namespace Dravonix.Reports.Designer.Views;
 
@@ -17,7 +18,7 @@ public partial class ConnectionWindow : Window
 {
     public ConnectionWindow()
     {
-        AvaloniaXamlLoader.Load(this);
+        BuildLayout();
     }
 
     /// <summary>
@@ -100,7 +101,7 @@ public partial class ConnectionWindow : Window
         {
             Data = Geometry.Parse("M4,5 C4,2.8 20,2.8 20,5 V19 C20,21.2 4,21.2 4,19 Z")
         };
-        cylinder.Bind(Shape.FillProperty, new Binding("AccentBrush"));
+        cylinder.Bind(Shape.FillProperty, new Binding("ColorBrush"));
         canvas.Children.Add(cylinder);
 
         var rings = new Path
@@ -119,7 +120,7 @@ public partial class ConnectionWindow : Window
             Padding = new Thickness(3, 0, 3, 0),
             HorizontalAlignment = HorizontalAlignment.Center
         };
-        badge.Bind(Border.BackgroundProperty, new Binding("AccentBrush"));
+        badge.Bind(Border.BackgroundProperty, new Binding("ColorBrush"));
         fallback.Children.Add(badge);
 
         var badgeText = new TextBlock
@@ -135,11 +136,11 @@ public partial class ConnectionWindow : Window
         root.Children.Add(texts);
 
         var title = new TextBlock { FontWeight = FontWeight.SemiBold };
-        title.Bind(TextBlock.TextProperty, new Binding("DisplayName"));
+        title.Bind(TextBlock.TextProperty, new Binding("Name"));
         texts.Children.Add(title);
 
         var description = new TextBlock { FontSize = 11 };
-        description.Bind(TextBlock.TextProperty, new Binding("Description"));
+        description.Bind(TextBlock.TextProperty, new Binding("Sub"));
         description.Bind(TextBlock.ForegroundProperty, new DynamicResourceExtension("Dravonix.TextMuted"));
         texts.Children.Add(description);
 

@@ -97,7 +97,7 @@ public partial class ConnectionWindow : Window
                                 // Disabled while IsBusy, so a second test can't start before the
                                 // first one ends. The check and cancel icons next to it show or
                                 // hide from ConnectionSucceeded and ConnectionFailed.
-                                [!Button.CommandProperty] = new Binding("TestConnectionCommand"),
+                                [!Button.CommandProperty] = new Binding("TestCommand"),
                                 [!InputElement.IsEnabledProperty] = new Binding("!IsBusy"),
                                 Content = new StackPanel
                                 {
@@ -116,7 +116,7 @@ public partial class ConnectionWindow : Window
                                 Width = 18,
                                 Height = 18,
                                 VerticalAlignment = VerticalAlignment.Center,
-                                [!Visual.IsVisibleProperty] = new Binding("ConnectionSucceeded")
+                                [!Visual.IsVisibleProperty] = new Binding("StatusIsOk")
                             },
                             new Image
                             {
@@ -124,11 +124,11 @@ public partial class ConnectionWindow : Window
                                 Width = 18,
                                 Height = 18,
                                 VerticalAlignment = VerticalAlignment.Center,
-                                [!Visual.IsVisibleProperty] = new Binding("ConnectionFailed")
+                                [!Visual.IsVisibleProperty] = new Binding("StatusIsError")
                             },
                             new TextBlock
                             {
-                                [!TextBlock.TextProperty] = new Binding("ConnectionStatus"),
+                                [!TextBlock.TextProperty] = new Binding("Status"),
                                 VerticalAlignment = VerticalAlignment.Center,
                                 TextWrapping = TextWrapping.Wrap,
                                 MaxWidth = 460
@@ -249,7 +249,7 @@ public partial class ConnectionWindow : Window
                         [!SelectingItemsControl.SelectedItemProperty] = new Binding("SelectedEngine"),
                         Background = Brushes.Transparent,
                         Margin = new Thickness(6, 0, 6, 0),
-                        ItemTemplate = new FuncDataTemplate<EngineItem>((_, _) => CreateEngineItemView())
+                        ItemTemplate = new FuncDataTemplate<EngineItem>((_, _) => BuildProviderItem())
                     }
                 }
             }
@@ -267,14 +267,14 @@ public partial class ConnectionWindow : Window
                     new TextBlock
                     {
                         // Title, description and note follow the selected engine through
-                        // EngineTitle, EngineDescription and EngineNote.
+                        // EngineTitle, ProviderText and EngineNote.
                         [!TextBlock.TextProperty] = new Binding("EngineTitle"),
                         FontSize = 20,
                         FontWeight = FontWeight.Bold
                     },
                     new TextBlock
                     {
-                        [!TextBlock.TextProperty] = new Binding("EngineDescription"),
+                        [!TextBlock.TextProperty] = new Binding("ProviderText"),
                         [!TextBlock.ForegroundProperty] = new DynamicResourceExtension("Dravonix.TextMuted")
                     },
                     Translated(new TextBlock { Classes = { "label" } }, TextBlock.TextProperty, "Nombre de la conexión"),
@@ -360,7 +360,7 @@ public partial class ConnectionWindow : Window
                                     Translated(new TextBlock { Classes = { "label" } }, TextBlock.TextProperty, "Nombre de la fuente de datos"),
                                     Translated(new TextBox
                                     {
-                                        [!TextBox.TextProperty] = new Binding("DataSourceName")
+                                        [!TextBox.TextProperty] = new Binding("SourceName")
                                     }, TextBox.WatermarkProperty, "Se llena solo con el nombre de la tabla"),
                                     Translated(new TextBlock
                                     {
@@ -393,7 +393,7 @@ public partial class ConnectionWindow : Window
                             {
                                 // Also disabled while IsBusy, so a query test can't overlap a
                                 // connection test.
-                                [!Button.CommandProperty] = new Binding("TestQueryCommand"),
+                                [!Button.CommandProperty] = new Binding("TryQueryCommand"),
                                 [!InputElement.IsEnabledProperty] = new Binding("!IsBusy"),
                                 Content = new StackPanel
                                 {
@@ -408,7 +408,7 @@ public partial class ConnectionWindow : Window
                             },
                             new TextBlock
                             {
-                                [!TextBlock.TextProperty] = new Binding("QueryStatus"),
+                                [!TextBlock.TextProperty] = new Binding("FieldsText"),
                                 VerticalAlignment = VerticalAlignment.Center,
                                 TextWrapping = TextWrapping.Wrap,
                                 MaxWidth = 560
