@@ -23,7 +23,7 @@ public partial class MainWindow : Window, IDesignerDialogs
         // call, so the menu builders below must run after it.
         InitializeComponent();
         // Encuadre y visibilidad en la misma apertura síncrona (sin destello).
-        WindowFitter.FitBeforeShow(this);
+        WindowFitter.FitBeforeShow(this, maximizeIfTooBig: true);
         // Los menús de exportación se generan desde el catálogo ExportChoices.
         BuildExportMenus();
         // Menú de skins: se reconstruye al cambiar la skin seleccionada.
@@ -51,6 +51,7 @@ public partial class MainWindow : Window, IDesignerDialogs
     private bool _dragging;
     private BandSurface? _dropTarget;
     private Cursor? _dragCursorBefore;
+    private InputElement? _dragCursorOwner;
 
     private void OnDragPressed(object? sender, PointerPressedEventArgs e)
     {
@@ -461,6 +462,9 @@ public partial class MainWindow : Window, IDesignerDialogs
         if (ExportButtonMain.Flyout is MenuFlyout mf) Fill(mf.Items);
         if (ExportButtonPreview.Flyout is MenuFlyout pf) Fill(pf.Items);
     }
+
+    /// <summary>Exportar eligiendo el formato por la extensión del archivo.</summary>
+    private void OnChooseExportClick(object? sender, RoutedEventArgs e) => ViewModel?.ExportCommand.Execute(null);
 
     /// <summary>Menú de skins: lista con check en la activa; al elegir, la aplica.</summary>
     private void BuildSkinMenu()
