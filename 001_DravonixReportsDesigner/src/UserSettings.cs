@@ -62,7 +62,9 @@ namespace Dravonix.Reports.Designer {
         /// </summary>
         public static string FilePath {
             get {
-                var folder = System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData);
+                // Create: without it a new user's missing ~/.config gives "" and the file would land in
+                // the working directory.
+                var folder = System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData, System.Environment.SpecialFolderOption.Create);
                 return System.IO.Path.Combine(folder, "Dravonix", "ReportDesigner", "settings.json");
             }
         }

@@ -8,7 +8,7 @@ public sealed class LicenseStore(string path, ILicenseSecretStore secrets)
     public string Path { get; } = path;
 
     public static string DefaultPathFor(string appName) => System.IO.Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), appName, "license.json");
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), appName, "license.json");
 
     /// <summary>Clave activada; vacía si no hay ninguna.</summary>
     public string Key => secrets.Read("clave") ?? string.Empty;
