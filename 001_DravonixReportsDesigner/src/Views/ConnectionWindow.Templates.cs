@@ -44,7 +44,10 @@ public partial class ConnectionWindow
 
         var browse = new Button { Content = "…", Margin = new Thickness(6, 0, 0, 0) };
         browse.Bind(Visual.IsVisibleProperty, new Binding("IsFile"));
-        browse.Bind(Button.CommandProperty, new Binding("$parent[Window].DataContext.BrowseCommand"));
+        browse.Bind(Button.CommandProperty, new Binding("DataContext.BrowseCommand")
+        {
+            RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(Window) },
+        });
         browse.Bind(Button.CommandParameterProperty, new Binding());
 
         var editor = new DockPanel { Children = { browse, text } };
