@@ -37,6 +37,7 @@ namespace Dravonix.Reports.Designer {
                 // Loaded before any window is built, because the skin and every later step read
                 // from it.
                 Settings = UserSettings.Load();
+                Texts.Current.Use(Settings.Language == "en" ? AppLanguage.English : AppLanguage.Spanish);
                 SkinManager.Apply(SkinCatalog.Find(Settings.SkinId));
                 var splash = new SplashWindow();
                 // With this mode, closing whichever window is MainWindow ends the app, which is
