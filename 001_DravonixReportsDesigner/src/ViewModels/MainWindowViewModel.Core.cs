@@ -333,6 +333,80 @@ public partial class MainWindowViewModel : ObservableObject
     }
 
     [RelayCommand]
+    private async Task NewFromTemplateAsync()
+    {
+        if (Dialogs is null || !await ConfirmDiscardAsync()) return;
+        var id = await Dialogs.ShowTemplateGalleryAsync();
+        if (id is null) return;
+        _embeddedSave = null;
+        LoadDocument(ReportTemplates.Create(id), null);
+        StatusText = Document.DataSources.FirstOrDefault() is { } source
+            ? L.F("Plantilla «{0}» lista. Elige la conexión y la consulta de la fuente «{1}» (los campos esperados ya están en el explorador).", Document.Name, source.Name)
+            : L.T("Reporte nuevo.");
+    }
+
+    /// <summary>El asistente arma el diseño con los datos del reporte; reemplaza bandas y controles (se puede deshacer).</summary>
+    [RelayCommand]
+    private async Task ReportWizardAsync()
+    {
+        if (Dialogs is null) return;
+        if (Document.Bands.Any(b => b.Controls.Count > 0)
+            && await Dialogs.AskYesNoCancelAsync(L.T("Asistente de reporte"),
+                L.T("El asistente reemplaza el diseño actual (bandas y controles). Los datos, fórmulas y parámetros se conservan. ¿Continuar? (Se puede deshacer.)")) != true)
+            return;
+        var options = await Dialogs.ShowReportWizardAsync(Document);
+        if (options is null) return;
+        PushUndo();
+        ReportWizard.Build(Document, options);
+        RebuildBands();
+        ApplyUnit();
+        MarkDirty();
+        StatusText = L.T("Diseño creado por el asistente. Revisa la vista previa (F5).");
+    }
+
+    [RelayCommand]
+    private void ApplyReportStyle(ReportStyle style)
+    {
+        PushUndo();
+        ReportWizard.ApplyStyle(Document, style);
+        RebuildBands();
+        MarkDirty();
+        StatusText = L.T("Estilo aplicado.");
+    }
+
+    [RelayCommand]
+    private async Task ImportCrystalAsync()
+    {
+        if (Dialogs is null || !await ConfirmDiscardAsync()) return;
+        var path = await Dialogs.PickOpenFileAsync(L.T("Importar reporte de Crystal (XML)"), L.T("Definición de Crystal en XML (*.xml)"), "*.xml");
+        if (path is null) return;
+        CrystalImportResult result;
+        try
+        {
+            await using var stream = File.OpenRead(path);
+            result = CrystalXmlImporter.Import(stream, Path.GetFileNameWithoutExtension(path));
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or System.Xml.XmlException or InvalidDataException)
+        {
+            await Dialogs.ShowMessageAsync(L.T("No se pudo importar"), ex.Message, MessageKind.Error);
+            return;
+        }
+        _embeddedSave = null;
+        LoadDocument(result.Report, null);
+        // Lo importado aún no está guardado en ningún .orpt.
+        IsDirty = true;
+        StatusText = L.F("Importado de Crystal: {0} secciones, {1} fórmulas, {2} parámetros.",
+            Document.Bands.Count, Document.Formulas.Count, Document.Parameters.Count);
+        if (result.Warnings.Count > 0)
+        {
+            const int shown = 15;
+            var text = string.Join("\n", result.Warnings.Take(shown))
+                + (result.Warnings.Count > shown ? L.F("\n… y {0} más.", result.Warnings.Count - shown) : string.Empty);
+            await Dialogs.ShowMessageAsync(L.T("Importado con observaciones"), text, MessageKind.Warning);
+        }
+    }
+
+    [RelayCommand]
     private Task SaveAsync() => SaveDocumentAsync(false);
 
     [RelayCommand]
