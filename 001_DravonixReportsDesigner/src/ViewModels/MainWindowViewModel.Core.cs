@@ -514,6 +514,22 @@ public partial class MainWindowViewModel : ObservableObject
             : L.T("Subreporte insertado. Escribe sus vínculos en Propiedades (Principal.Campo = Sub.Campo).");
     }
 
+    // ---- Idioma -----------------------------------------------------------------
+
+    public bool IsEspanol => !Texts.Current.IsEnglish;
+    public bool IsEnglish => Texts.Current.IsEnglish;
+
+    /// <summary>Cambia el idioma de la interfaz ("es" o "en") y lo guarda en los ajustes.</summary>
+    [RelayCommand]
+    private void SetLanguage(string code)
+    {
+        Texts.Current.Use(code == "en" ? AppLanguage.English : AppLanguage.Spanish);
+        _settings.Language = code == "en" ? "en" : "es";
+        _settings.Save();
+        OnPropertyChanged(nameof(IsEspanol));
+        OnPropertyChanged(nameof(IsEnglish));
+    }
+
     // ---- Licencia ---------------------------------------------------------------
 
     /// <summary>Resuelve la licencia al arrancar; sin licencia en uso, la barra de estado explica por qué.</summary>
