@@ -260,13 +260,14 @@ public partial class MainWindowViewModel : ObservableObject
         RebuildBands();
         RebuildExplorer();
         ApplyUnit();
-        RefreshReportProperties();
         ClearPreview();
         FilePath = path;
         IsDirty = false;
         NotifyUndoState();
         OnPropertyChanged(nameof(DocumentName));
         OnPropertyChanged(nameof(WindowTitle));
+        // Diseñando con datos, la muestra se vuelve a leer del reporte nuevo.
+        if (DesignWithData) OnDesignWithDataChanged(true);
     }
 
     /// <summary>Abre un .orpt; si no se puede leer, el reporte actual se queda como estaba.</summary>
