@@ -55,7 +55,7 @@ public partial class MainWindowViewModel : ObservableObject
     [NotifyPropertyChangedFor(nameof(HasBandOnly), nameof(HasNothing))]
     private BandViewModel? _selectedBand;
 
-    [ObservableProperty] private int _selectedTabIndex;   // 0 = Diseño, 1 = Datos, 2 = Vista previa
+    [ObservableProperty] private int _selectedTabIndex;   // 0 = Diseño, 1 = Vista previa
     [ObservableProperty] private string _previewMessage = "Pulsa «Actualizar» para ver el informe.";
     /// <summary>
     /// IsBusy is derived from this flag and IsExporting; each one raises IsBusy, so a change to
