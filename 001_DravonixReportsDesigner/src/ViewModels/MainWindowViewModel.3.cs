@@ -229,6 +229,10 @@ public partial class MainWindowViewModel : ObservableObject
                 // Rebuilt so a newly created P_ formula shows in the tree.
                 RebuildExplorer();
                 break;
+            case ExplorerNodeKind.RunningTotal when node.Value is not null:
+                Insert(new FieldControl { Source = "#" + node.Value, Width = 30, Height = 5, Style = new TextStyle { Align = TextAlign.Right } },
+                    "acu", target: band, xMm: xMm, yMm: yMm);
+                break;
             case ExplorerNodeKind.Special:
                 // Value must be a SpecialField name; a null or unknown value inserts nothing and
                 // pushes no undo.
@@ -285,10 +289,27 @@ public partial class MainWindowViewModel : ObservableObject
         specials.Children.Add(new ExplorerNode(L.T("Fecha de impresión"), "Icon.Special", ExplorerNodeKind.Special, nameof(SpecialField.PrintDate)));
         specials.Children.Add(new ExplorerNode(L.T("Nombre del reporte"), "Icon.Special", ExplorerNodeKind.Special, nameof(SpecialField.ReportName)));
 
+        var totals = new ExplorerNode(L.T("Totales acumulados"), "Icon.Formula", ExplorerNodeKind.Info);
+        foreach (var r in Document.RunningTotals)
+        {
+            totals.Children.Add(new ExplorerNode("#" + r.Name, "Icon.Formula", ExplorerNodeKind.RunningTotal, r.Name, r.Field));
+        }
+
+        var sqlExpressions = new ExplorerNode(L.T("Expresiones SQL"), "Icon.Database", ExplorerNodeKind.Info);
+        foreach (var ds in Document.DataSources)
+        {
+            foreach (var e in ds.SqlExpressions)
+            {
+                sqlExpressions.Children.Add(new ExplorerNode(e.Name, "Icon.Field", ExplorerNodeKind.Field, ds.Name + "." + e.Name, e.Expression));
+            }
+        }
+
         Explorer.Add(sources);
         Explorer.Add(formulas);
         Explorer.Add(parameters);
         Explorer.Add(specials);
+        Explorer.Add(totals);
+        Explorer.Add(sqlExpressions);
         RefreshReportProperties();
     }
 

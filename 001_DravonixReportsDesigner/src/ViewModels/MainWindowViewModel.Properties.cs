@@ -196,7 +196,8 @@ public partial class MainWindowViewModel
             Field = source == null || field == null ? "Datos.Monto" : $"{source.Name}.{field.Name}",
         };
         Document.RunningTotals.Add(model);
-        RunningTotals.Add(new RunningTotalViewModel(this, model));
+        // The explorer lists running totals, and rebuilding it rebuilds this list too.
+        RebuildExplorer();
         MarkDirty();
     }
 
@@ -204,7 +205,7 @@ public partial class MainWindowViewModel
     {
         PushUndo();
         Document.RunningTotals.Remove(item.Model);
-        RunningTotals.Remove(item);
+        RebuildExplorer();
         MarkDirty();
     }
 
@@ -281,9 +282,9 @@ public partial class MainWindowViewModel
                 break;
             case SqlExpressionViewModel expr when MainSourceDef is { } source:
                 source.SqlExpressions.Remove(expr.Model);
-                // Also drops the "expr_<name>" field generated for this expression, and rebuilds
-                // the explorer so it leaves the field list.
-                source.Fields.RemoveAll(f => f.Name == $"expr_{expr.Model.Name}");
+                // Also drops the field generated for this expression (the query selects it under
+                // its own name), and rebuilds the explorer so it leaves the field list.
+                source.Fields.RemoveAll(f => f.Name == expr.Model.Name);
                 SqlExpressions.Remove(expr);
                 RebuildExplorer();
                 break;

@@ -285,8 +285,13 @@ public partial class MainWindow : Window, IDesignerDialogs
         var window = new ExpressionEditorWindow { DataContext = editor };
         // Only a true dialog result writes back, and a null result is stored as an empty string.
         // Cancelling or closing leaves the value untouched.
-        if (await window.ShowDialog<bool?>(this) == true)
-            prop.SetValue(target, editor.Result ?? string.Empty);
+        if (await window.ShowDialog<bool?>(this) != true)
+            return;
+        prop.SetValue(target, editor.Result ?? string.Empty);
+        // Not every setter raises its own change: the boxes next to the button re-read the value.
+        if (btn.Parent is Panel row)
+            foreach (var box in row.Children.OfType<TextBox>())
+                Avalonia.Data.BindingOperations.GetBindingExpressionBase(box, TextBox.TextProperty)?.UpdateTarget();
     }
 
     /// <summary>Muestra en la barra de ayuda contextual el ToolTip del editor enfocado (o del
