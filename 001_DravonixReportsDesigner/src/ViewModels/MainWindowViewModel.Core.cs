@@ -351,12 +351,12 @@ public partial class MainWindowViewModel : ObservableObject
     private async Task ReportWizardAsync()
     {
         if (Dialogs is null) return;
+        var options = await Dialogs.ShowReportWizardAsync(Document);
+        if (options is null) return;
         if (Document.Bands.Any(b => b.Controls.Count > 0)
             && await Dialogs.AskYesNoCancelAsync(L.T("Asistente de reporte"),
                 L.T("El asistente reemplaza el diseño actual (bandas y controles). Los datos, fórmulas y parámetros se conservan. ¿Continuar? (Se puede deshacer.)")) != true)
             return;
-        var options = await Dialogs.ShowReportWizardAsync(Document);
-        if (options is null) return;
         PushUndo();
         ReportWizard.Build(Document, options);
         RebuildBands();
