@@ -412,8 +412,8 @@ public partial class ConnectionViewModel : ObservableObject
         catch (Exception ex)
         {
             // GetBaseException follows InnerException to the innermost exception and shows its
-            // message.
-            Status = ex.GetBaseException().Message;
+            // message; a database error shows its own (SqlClient's inner one reads "Success").
+            Status = (ex as System.Data.Common.DbException ?? ex.GetBaseException()).Message;
             StatusIsError = true;
         }
         finally

@@ -57,7 +57,10 @@ public partial class ExpressionEditorViewModel : ObservableObject
 
         // Funciones propias del reporte: se llaman por su nombre, igual que las del lenguaje.
         foreach (CustomFunction cf in document.CustomFunctions)
+        {
             Items.Add(new ExpressionItem(L.T("Funciones propias"), cf.Name + "()", cf.Name + "(" + cf.Parameters + ")"));
+            _customFunctions.Add(cf.Name);
+        }
 
         // Niladic functions are inserted without parentheses. All others get an empty "()".
         foreach (string n in Functions.AllNames)
@@ -71,6 +74,9 @@ public partial class ExpressionEditorViewModel : ObservableObject
         // Visible stays empty until the first filter pass.
         ApplyFilter();
     }
+
+    /// <summary>Las funciones propias del reporte, que Validate no cuenta como desconocidas.</summary>
+    private readonly HashSet<string> _customFunctions = new(StringComparer.OrdinalIgnoreCase);
 
     public List<ExpressionItem> Items { get; } = new();
     public ObservableCollection<ExpressionItem> Visible { get; } = new();
@@ -119,7 +125,7 @@ public partial class ExpressionEditorViewModel : ObservableObject
         try
         {
             Expr expr = FormulaParser.Parse(Expression);
-            IReadOnlyList<(string? Name, int Line, int Column)> unknown = FormulaParser.UnknownFunctions(expr);
+            var unknown = FormulaParser.UnknownFunctions(expr).Where(u => !_customFunctions.Contains(u.Name)).ToList();
             StatusIsError = unknown.Count > 0;
             // Only the first unknown function is named, with its position.
             Status = unknown.Count > 0

@@ -49,10 +49,10 @@ public partial class LinkTablesViewModel : ObservableObject
     private ReportConnection? Connection => _document.Connections.FirstOrDefault(c => c.Name == SelectedConnection);
 
     /// <summary>
-    /// The engine text must parse as a DbEngine. File and object engines are left out.
+    /// The engine text must parse as a DbEngine. Excel/CSV and object engines are left out.
     /// </summary>
     private static bool IsDatabase(ReportConnection c)
-        => Enum.TryParse<DbEngine>(c.Engine, out var e) && !DbEngineCatalog.Get(e).IsFileOrObject;
+        => Enum.TryParse<DbEngine>(c.Engine, out var e) && e is not (DbEngine.ExcelCsv or DbEngine.DotNetObjects);
 
     // ---------------------------------------------------------------- cargar tablas
 
@@ -309,8 +309,9 @@ public partial class LinkTablesViewModel : ObservableObject
         }
         catch (Exception ex)
         {
-            // The innermost exception's message is shown. IsBusy is always cleared afterwards.
-            Status = ex.GetBaseException().Message;
+            // The innermost exception's message is shown, a database error's own message when it
+            // is one. IsBusy is always cleared afterwards.
+            Status = (ex as System.Data.Common.DbException ?? ex.GetBaseException()).Message;
             StatusIsError = true;
         }
         finally
