@@ -7,9 +7,13 @@ namespace Dravonix.Reports.Designer {
     /// </summary>
     internal static class UpdateConfig {
         /// <summary>
-        /// Single manifest address shared by the silent, on-demand and manual checks.
+        /// Single manifest address shared by the silent, on-demand and manual checks: the fixed
+        /// one, unless the settings name another (<see cref="UserSettings.UpdateManifestUrl"/>).
         /// </summary>
-        public static readonly Uri ManifestUri = new("https://downloads.example/updates/report-designer.json");
+        public static Uri ManifestUri =>
+            Uri.TryCreate(App.Settings.UpdateManifestUrl, UriKind.Absolute, out var uri) ? uri : DefaultManifestUri;
+
+        private static readonly Uri DefaultManifestUri = new("https://downloads.example/updates/report-designer.json");
 
         /// <summary>Assembly version of this build, e.g. "1.0.0".</summary>
         public static Version CurrentVersion => typeof(UpdateConfig).Assembly.GetName().Version ?? new Version(1, 0, 0);

@@ -58,6 +58,12 @@ namespace Dravonix.Reports.Designer {
         public string? PendingInstallerPath { get; set; }
 
         /// <summary>
+        /// Manifest address that replaces <see cref="UpdateConfig"/>'s fixed one for every update
+        /// check, e.g. "http://127.0.0.1:8765/manifest.json" for a test server on this machine.
+        /// </summary>
+        public string? UpdateManifestUrl { get; set; }
+
+        /// <summary>
         /// Recomputed on every access; nothing is cached.
         /// </summary>
         public static string FilePath {

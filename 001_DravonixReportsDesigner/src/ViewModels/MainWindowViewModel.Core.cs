@@ -527,8 +527,12 @@ public partial class MainWindowViewModel : ObservableObject
         Texts.Current.Use(code == "en" ? AppLanguage.English : AppLanguage.Spanish);
         _settings.Language = code == "en" ? "en" : "es";
         _settings.Save();
-        OnPropertyChanged(nameof(IsEspanol));
-        OnPropertyChanged(nameof(IsEnglish));
+        // Los textos que arman los modelos (herramientas, explorador, bandas y los calculados de
+        // esta ventana) se rehacen en el idioma nuevo; IsEspanol e IsEnglish van entre ellos.
+        BuildToolbox();
+        RebuildExplorer();
+        RebuildBands();
+        OnPropertyChanged(string.Empty);
     }
 
     // ---- Licencia ---------------------------------------------------------------
