@@ -1106,6 +1106,13 @@ public partial class ControlViewModel(MainWindowViewModel owner, BandViewModel b
         OnPropertyChanged(nameof(HasImage));
     });
 
+    [RelayCommand]
+    private void ClearPdf() => Edit(nameof(PdfInfoText), () =>
+    {
+        if (Model is PdfContentControl pdf) pdf.PdfBase64 = null;
+        OnPropertyChanged(nameof(PdfInfoText));
+    });
+
     public string Tip => Model switch
     {
         FieldControl @field => KindText + ": {" + @field.Source + "}",
@@ -1739,6 +1746,8 @@ public partial class ControlViewModel(MainWindowViewModel owner, BandViewModel b
         OnPropertyChanged(nameof(FontSizePx));
         OnPropertyChanged(nameof(IsBoldText));
         OnPropertyChanged(nameof(Tip));
+        OnPropertyChanged(nameof(PdfInfoText));
+        OnPropertyChanged(nameof(SubreportInfo));
         // Ruler marks follow the selected control's edges, so they are updated after every redraw.
         _owner.UpdateRulerMarks();
     }
