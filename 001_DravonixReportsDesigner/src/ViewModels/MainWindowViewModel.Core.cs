@@ -109,6 +109,9 @@ public partial class MainWindowViewModel : ObservableObject
         }
     }
 
+    /// <summary>Unidad de medida del reporte, para la regla de arriba del lienzo.</summary>
+    public MeasureUnit Unit => DesignScale.Unit;
+
     /// <summary>Ancho útil de la página (sin márgenes): el de cada banda.</summary>
     private double ContentWidthMm =>
         Document.Page.EffectiveWidthMm - Document.Page.Margins.Left - Document.Page.Margins.Right;
@@ -224,6 +227,7 @@ public partial class MainWindowViewModel : ObservableObject
     {
         DesignScale.Unit = Document.Page.Unit;
         foreach (var band in Bands) band.RefreshUnit();
+        OnPropertyChanged(nameof(Unit));
         OnPropertyChanged(nameof(GridSizeText));
         OnPropertyChanged(nameof(PaperText));
     }
