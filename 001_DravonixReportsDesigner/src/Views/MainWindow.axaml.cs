@@ -30,6 +30,8 @@ public partial class MainWindow : Window, IDesignerDialogs
         BuildSkinMenu();
         // Detached in OnClosed, which closes the pair.
         SkinManager.SkinChanged += OnSkinChanged;
+        // Los menús armados aquí se rehacen en el idioma nuevo.
+        Texts.Current.PropertyChanged += OnLanguageChanged;
 
         // Arrastre desde la paleta de controles y desde el árbol del Explorador, resuelto
         // por el gesto de pointer (no por DragDrop, que no es fiable en Linux/X11). Tunneling
@@ -418,7 +420,14 @@ public partial class MainWindow : Window, IDesignerDialogs
     protected override void OnClosed(EventArgs e)
     {
         SkinManager.SkinChanged -= OnSkinChanged;
+        Texts.Current.PropertyChanged -= OnLanguageChanged;
         base.OnClosed(e);
+    }
+
+    private void OnLanguageChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
+    {
+        BuildExportMenus();
+        BuildSkinMenu();
     }
 
     private void OnSkinChanged(object? sender, Skin skin)
