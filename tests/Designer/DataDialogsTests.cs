@@ -98,6 +98,19 @@ public sealed class DataDialogsTests : IDisposable
     }
 
     [Fact]
+    public async Task A_refused_sql_server_shows_the_client_message_rather_than_its_innermost_one()
+    {
+        var vm = new ConnectionViewModel(new ReportDocument());
+        vm.Fields.Single(f => f.Key == "Server").Value = "127.0.0.1";
+        vm.Fields.Single(f => f.Key == "Port").Value = "1";
+
+        await vm.TestCommand.ExecuteAsync(null);
+
+        Assert.True(vm.StatusIsError);
+        Assert.Contains("SQL Server", vm.Status);
+    }
+
+    [Fact]
     public async Task Link_tables_joins_two_tables_of_a_sqlite_connection_into_a_new_source()
     {
         var document = new ReportDocument { Connections = [Tienda(), new ReportConnection { Name = "hoja", Engine = "ExcelCsv" }] };
