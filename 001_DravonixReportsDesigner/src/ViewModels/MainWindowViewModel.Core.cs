@@ -364,8 +364,12 @@ public partial class MainWindowViewModel : ObservableObject
         PushUndo();
         ReportWizard.Build(Document, options);
         RebuildBands();
+        // El asistente también pone el título como nombre, la fuente principal y las fórmulas de total.
+        RebuildExplorer();
         ApplyUnit();
         MarkDirty();
+        OnPropertyChanged(nameof(DocumentName));
+        OnPropertyChanged(nameof(WindowTitle));
         StatusText = L.T("Diseño creado por el asistente. Revisa la vista previa (F5).");
     }
 
