@@ -213,9 +213,10 @@ public sealed class DravonixReport
             // Las fuentes que entrega la aplicación no se cargan.
             if (!_appSources.Contains(source.Name))
             {
-                // Con UseSavedData, los datos guardados en el reporte ganan a la conexión.
+                // Con UseSavedData, los datos guardados en el reporte ganan a la conexión. Las filas
+                // de los subreportes se guardan en el reporte principal (SaveLoadedDataInDocument).
                 if (UseSavedData
-                    && doc.SavedData is { } saved
+                    && Document.SavedData is { } saved
                     && saved.TryGetValue(source.Name, out var storedRows))
                 {
                     // Saved rows go in as a JsonElement and are not added to _loaded, so they are

@@ -36,6 +36,8 @@ public partial class MainWindowViewModel : ObservableObject
             return;
         }
 
+        // The subreport is not the drilled-into group, so the drill path would filter it empty.
+        _drillPath = null;
         _onDemandLink = link;
         DrillTitle = L.F("Subreporte en demanda: {0}", title);
         await RefreshPreviewAsync();

@@ -270,6 +270,7 @@ public partial class MainWindowViewModel : ObservableObject
         NotifyUndoState();
         OnPropertyChanged(nameof(DocumentName));
         OnPropertyChanged(nameof(WindowTitle));
+        OnPropertyChanged(nameof(PreviewSortChoices));
         // Diseñando con datos, la muestra se vuelve a leer del reporte nuevo.
         if (DesignWithData) OnDesignWithDataChanged(true);
     }
@@ -443,11 +444,13 @@ public partial class MainWindowViewModel : ObservableObject
 
         try
         {
-            // «Guardar datos con el reporte»: van las filas de la última vista previa.
-            if (Document.SaveDataWithReport && _lastPreviewReport is { } report)
+            // «Guardar datos con el reporte»: van las filas de la última vista previa. Una previa
+            // hecha con los datos guardados no trajo filas de la base y los deja como están.
+            if (Document.SaveDataWithReport && _lastPreviewReport is { LoadedTables.Count: > 0 } report)
             {
                 report.SaveLoadedDataInDocument();
                 Document.SavedData = report.Document.SavedData;
+                OnPropertyChanged(nameof(HasSavedData));
             }
             await File.WriteAllTextAsync(path, OrptSerializer.Serialize(Document));
         }
