@@ -304,7 +304,8 @@ public partial class MainWindow : Window, IDesignerDialogs
         if (ViewModel is not { } vm || e.Source is not Control focused)
             return;
         string? editorHelp = null;
-        string? label = null;
+        // A check box carries its own label.
+        string? label = (focused as CheckBox)?.Content as string;
         // Walks up the tree until a tooltip is found. The label is the nearest earlier non-empty
         // TextBlock among the element's Panel siblings. For example, label "Width" and tip "In mm"
         // give "Width: In mm".
