@@ -488,12 +488,15 @@ public partial class MainWindowViewModel : ObservableObject
         // formula.
         PushUndo();
         if (Document.Formulas.Count == 0)
+        {
             Document.Formulas.Add(new ReportFormula { Name = "Formula1", Expression = "\"Hola\"" });
+            RebuildExplorer();
+        }
 
         // The new control uses the most recently added formula.
         var m = new FormulaControl { FormulaName = Document.Formulas[^1].Name };
         m.Width = 60; m.Height = 5;
-        Insert(m, "frm");
+        Insert(m, "frm", alreadySaved: true);
     }
 
     [RelayCommand] private void InsertSpecial() { var m = new SpecialFieldControl { Field = SpecialField.PageNumber}; m.Width = 30; m.Height = 5; Insert(m, "esp"); }
