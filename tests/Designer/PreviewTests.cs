@@ -118,4 +118,18 @@ public sealed class PreviewTests : IDisposable
         await reopened.SaveCommand.ExecuteAsync(null);
         Assert.Equal(SampleReport.Rows.Length, OrptSerializer.Deserialize(await File.ReadAllTextAsync(PathOf("ventas.orpt"))).SavedData!["Ventas"].GetArrayLength());
     }
+
+    [Fact]
+    public void A_default_set_before_the_list_arrives_does_not_override_a_pick_from_the_list()
+    {
+        var report = ReportDocument.CreateBlank("Prueba", PaperKind.Letter);
+        var region = new ReportParameter { Name = "Region", DefaultValue = "Norte", LimitToList = true };
+        report.Parameters.Add(region);
+        var input = new ParameterPromptViewModel(report, null).Inputs.Single();
+
+        input.ReplaceChoices([("Norte", "Norte"), ("Sur", "Sur")]);
+        Assert.Equal("Norte", input.GetValue());
+        input.SelectedChoice = input.Choices[1];
+        Assert.Equal("Sur", input.GetValue());
+    }
 }

@@ -276,6 +276,14 @@ public partial class ParameterInput : ObservableObject
 
         // This is null when nothing was selected or when the old value is no longer in the list.
         SelectedChoice = Choices.FirstOrDefault(c => selected is not null && Evaluator.Compare(c.Value, selected, Culture) == 0);
+        // A value set before the list arrived went to Text (see Set); once the list has it, it is
+        // the selection, as Set would have made it, so a later pick from the list is not overridden.
+        if (SelectedChoice is null && IsSingle && Choices.FirstOrDefault(c => Show(c.Value) == Text.Trim()) is { } preset)
+        {
+            SelectedChoice = preset;
+            Text = string.Empty;
+        }
+
         _loading = false;
 
         // Avisa de los cambios de propiedades derivadas: un parámetro con listas
