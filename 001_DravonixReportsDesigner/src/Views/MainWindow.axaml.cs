@@ -270,6 +270,15 @@ public partial class MainWindow : Window, IDesignerDialogs
         {
             vm.InsertToolHere(item);
             e.Handled = true;
+            // The second press raises this; its release still clicks the button, which would arm
+            // the tool again: once that release is through, the tool and the status go back.
+            var status = vm.StatusText;
+            void Released(object? s, PointerReleasedEventArgs a)
+            {
+                ((InputElement)sender).RemoveHandler(PointerReleasedEvent, Released);
+                Dispatcher.UIThread.Post(() => (vm.ActiveTool, vm.StatusText) = (null, status));
+            }
+            ((InputElement)sender).AddHandler(PointerReleasedEvent, Released, RoutingStrategies.Tunnel, handledEventsToo: true);
         }
     }
 
