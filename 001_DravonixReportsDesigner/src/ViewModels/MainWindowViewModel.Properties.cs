@@ -69,8 +69,19 @@ public partial class MainWindowViewModel
         }
     }
 
-    public System.Collections.Generic.IReadOnlyList<string> DataSourceNames =>
-        Document.DataSources.Select(d => d.Name).ToList();
+    // The same list is handed back while the names stay the same: a new list makes the combo drop
+    // its selection while the main source is being set through it.
+    private List<string> _dataSourceNames = [];
+
+    public System.Collections.Generic.IReadOnlyList<string> DataSourceNames
+    {
+        get
+        {
+            var names = Document.DataSources.Select(d => d.Name).ToList();
+            if (!names.SequenceEqual(_dataSourceNames)) _dataSourceNames = names;
+            return _dataSourceNames;
+        }
+    }
 
     public string MainDataSourceText
     {
