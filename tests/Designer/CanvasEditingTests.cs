@@ -45,11 +45,16 @@ public class CanvasEditingTests
     [Fact]
     public void Snapping_takes_a_near_edge_or_centre_of_a_guide_or_control_before_the_grid_and_Alt_none()
     {
-        var vm = NewDesigner();
-        var detail = Band(vm, BandKind.Detail);
-        Put(vm, detail, 30, 2, 20);
-        var moving = Put(vm, detail, 0, 0, 10);
-        vm.Document.DesignGuides.Add(80);
+        // The switches come from the settings (toggling them here would save the user's settings file).
+        (MainWindowViewModel Vm, BandViewModel Detail, ControlViewModel Moving) Setup(UserSettings settings)
+        {
+            var vm = new MainWindowViewModel(settings);
+            var detail = Band(vm, BandKind.Detail);
+            Put(vm, detail, 30, 2, 20);
+            vm.Document.DesignGuides.Add(80);
+            return (vm, detail, Put(vm, detail, 0, 0, 10));
+        }
+        var (vm, detail, moving) = Setup(new UserSettings());
 
         // Left edge 51.4 is 1.4 mm from the other control's right edge (50).
         Assert.Equal((50, 50), vm.SnapEdge(detail, [moving], 51.4, 10, horizontal: true));
@@ -60,10 +65,11 @@ public class CanvasEditingTests
         // Far from every guide: the grid (2.5 mm); Alt keeps the pointer's place.
         Assert.Equal((62.5, null), vm.SnapEdge(detail, [moving], 63.1, 10, horizontal: true));
         Assert.Equal((51.2, null), vm.SnapEdge(detail, [moving], 51.2, 10, horizontal: true, snap: false));
+        Assert.Equal(2.5, vm.NudgeStepMm);
 
-        vm.SnapToGuides = false;
+        (vm, detail, moving) = Setup(new UserSettings { SnapToGuides = false });
         Assert.Equal((52.5, null), vm.SnapEdge(detail, [moving], 51.4, 10, horizontal: true));
-        vm.SnapToGrid = false;
+        (vm, detail, moving) = Setup(new UserSettings { SnapToGuides = false, SnapToGrid = false });
         Assert.Equal((51.23, null), vm.SnapEdge(detail, [moving], 51.234, 10, horizontal: true));
         Assert.Equal(0.5, vm.NudgeStepMm);
     }
