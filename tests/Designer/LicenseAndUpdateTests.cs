@@ -1,12 +1,9 @@
-using System.Net;
-using System.Net.Sockets;
-using System.Security.Cryptography;
-using System.Text.Json;
 using Dravonix.Licencias.Cliente;
 using Dravonix.Reports.Designer;
 using Dravonix.Reports.Designer.Licensing;
 using Dravonix.Reports.Designer.Localization;
 using Dravonix.Reports.Designer.ViewModels;
+using Dravonix.Reports.Tests.Updater;
 using Dravonix.Reports.Updater;
 
 namespace Dravonix.Reports.Tests.Designer;
@@ -18,45 +15,22 @@ namespace Dravonix.Reports.Tests.Designer;
 public sealed class LicenseAndUpdateTests : IDisposable
 {
     private static readonly byte[] Package = "instalador de prueba"u8.ToArray();
-    private readonly HttpListener _listener = new();
-    private readonly HttpClient _http = new();
-    private readonly string _root;
     private readonly string _packageName = Guid.NewGuid().ToString("N") + ".bin";
+    private readonly LocalUpdateServer _server;
+    private readonly HttpClient _http = new();
 
     public LicenseAndUpdateTests()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        _root = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/";
-        probe.Stop();
-        _listener.Prefixes.Add(_root);
-        _listener.Start();
-        _ = Task.Run(Serve);
+        _server = new LocalUpdateServer("9.0.0", Package, _packageName);
         // The setting that points the designer's checks at this server instead of the fixed address.
-        App.Settings.UpdateManifestUrl = _root + "manifest.json";
+        App.Settings.UpdateManifestUrl = _server.Root + "manifest.json";
     }
 
     public void Dispose()
     {
         App.Settings.UpdateManifestUrl = null;
-        _listener.Close();
+        _server.Dispose();
         _http.Dispose();
-    }
-
-    private async Task Serve()
-    {
-        var manifest = JsonSerializer.SerializeToUtf8Bytes(
-            new UpdateManifest("9.0.0", new DateOnly(2026, 12, 1), "Notas",
-                new() { [UpdateChecker.PlatformKey] = new(_root + _packageName, Package.Length, Convert.ToHexString(SHA256.HashData(Package))) }),
-            new JsonSerializerOptions(JsonSerializerDefaults.Web));
-        while (_listener.IsListening)
-        {
-            HttpListenerContext ctx;
-            try { ctx = await _listener.GetContextAsync(); }
-            catch (Exception) { return; }
-            await ctx.Response.OutputStream.WriteAsync(ctx.Request.Url!.AbsolutePath == "/manifest.json" ? manifest : Package);
-            ctx.Response.Close();
-        }
     }
 
     private static string T(string key) => Texts.Current.Format(key);

@@ -1,51 +1,17 @@
-using System.Net;
-using System.Net.Sockets;
-using System.Security.Cryptography;
-using System.Text.Json;
 using Dravonix.Reports.Updater;
 
 namespace Dravonix.Reports.Tests.Updater;
 
-/// <summary>Serves a manifest and a package on 127.0.0.1 for as long as the test runs.</summary>
+/// <summary>UpdateChecker and UpdateDownloader against a manifest and a package served on 127.0.0.1.</summary>
 public sealed class UpdaterTests : IDisposable
 {
     private static readonly byte[] Package = "paquete de prueba"u8.ToArray();
-    private readonly HttpListener _listener = new();
+    private readonly LocalUpdateServer _server = new("2.1.0", Package, "pkg.bin");
     private readonly HttpClient _http = new();
-    private readonly string _root;
-
-    public UpdaterTests()
-    {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        _root = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/";
-        probe.Stop();
-        _listener.Prefixes.Add(_root);
-        _listener.Start();
-        _ = Task.Run(Serve);
-    }
-
-    private UpdatePackage Pkg(string sha) => new(_root + "pkg.bin", Package.Length, sha);
-
-    private async Task Serve()
-    {
-        var manifest = JsonSerializer.SerializeToUtf8Bytes(
-            new UpdateManifest("2.1.0", new DateOnly(2024, 5, 1), "Correcciones",
-                new() { [UpdateChecker.PlatformKey] = Pkg(Convert.ToHexString(SHA256.HashData(Package))) }),
-            new JsonSerializerOptions(JsonSerializerDefaults.Web));
-        while (_listener.IsListening)
-        {
-            HttpListenerContext ctx;
-            try { ctx = await _listener.GetContextAsync(); }
-            catch (Exception) { return; }
-            var body = ctx.Request.Url!.AbsolutePath == "/manifest.json" ? manifest : Package;
-            await ctx.Response.OutputStream.WriteAsync(body);
-            ctx.Response.Close();
-        }
-    }
+    private UpdatePackage Pkg(string sha) => new(_server.PackageUrl, Package.Length, sha);
 
     private Task<UpdateInfo?> Check(string current, string? skipped) =>
-        new UpdateChecker(_http, new Uri(_root + "manifest.json")).CheckAsync(Version.Parse(current), skipped);
+        new UpdateChecker(_http, new Uri(_server.Root + "manifest.json")).CheckAsync(Version.Parse(current), skipped);
 
     [Fact]
     public async Task NewerVersionIsOffered()
@@ -53,7 +19,7 @@ public sealed class UpdaterTests : IDisposable
         var info = await Check("2.0.5", null);
         Assert.NotNull(info);
         Assert.Equal(new Version(2, 1, 0), info.LatestVersion);
-        Assert.Equal(_root + "pkg.bin", info.Package.Url);
+        Assert.Equal(_server.PackageUrl, info.Package.Url);
     }
 
     [Theory]
@@ -69,7 +35,7 @@ public sealed class UpdaterTests : IDisposable
     public async Task DownloadChecksSha256(bool matching)
     {
         var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".bin");
-        var sha = matching ? Convert.ToHexString(SHA256.HashData(Package)).ToLowerInvariant() : new string('0', 64);
+        var sha = matching ? _server.Sha256.ToLowerInvariant() : new string('0', 64);
         var download = new UpdateDownloader(_http).DownloadAsync(Pkg(sha), path, null, CancellationToken.None);
         if (matching)
         {
@@ -86,7 +52,7 @@ public sealed class UpdaterTests : IDisposable
 
     public void Dispose()
     {
-        _listener.Close();
+        _server.Dispose();
         _http.Dispose();
     }
 }
