@@ -32,6 +32,10 @@ public partial class MainWindowViewModel
         _lastEditKey = null;
         NotifySelectionChanged();
         RefreshReportProperties();
+        // The outline follows to its root, which stands for the report.
+        _syncingTree = true;
+        ReportTreeSelection = ReportTree.FirstOrDefault();
+        _syncingTree = false;
     }
 
     public string ReportNameText
