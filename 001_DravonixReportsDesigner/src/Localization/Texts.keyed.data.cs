@@ -1342,6 +1342,7 @@ public sealed partial class Texts
         ["Alto ({0})"] = "Height ({0})",
 
         ["Dravonix Claro"] = "Dravonix Light",
+        ["Dravonix Oscuro"] = "Dravonix Dark",
         ["Skin aplicada: {0}"] = "Skin applied: {0}",
 
         // Texts of the main window written again after the original views were lost.
