@@ -406,6 +406,20 @@ public partial class MainWindow : Window, IDesignerDialogs
             scroll.Offset = new Vector(scroll.Offset.X, Math.Max(0, p.Y - 12));
     }
 
+    protected override void OnKeyDown(KeyEventArgs e)
+    {
+        base.OnKeyDown(e);
+        // Con nada enfocado (el lienzo rehízo sus bandas, p. ej. al deshacer o desde un menú) la
+        // tecla llega a la ventana: los atajos del lienzo siguen valiendo.
+        if (!e.Handled && ReferenceEquals(e.Source, this)
+            && this.FindControl<Border>("DesignCanvas")?.KeyBindings.FirstOrDefault(b => b.Gesture?.Matches(e) == true) is { Command: { } command } binding
+            && command.CanExecute(binding.CommandParameter))
+        {
+            command.Execute(binding.CommandParameter);
+            e.Handled = true;
+        }
+    }
+
     protected override void OnClosing(WindowClosingEventArgs e)
     {
         // OnClosing cannot await, so the close is cancelled and the question is posted to run
