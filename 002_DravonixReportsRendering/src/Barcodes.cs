@@ -42,9 +42,9 @@ internal static class Barcodes
         try
         {
             var modules = writer.encode(value);
-            // The writer has already checked that 12-digit EAN values are digits; weights 1,3,1,3...
+            // The writer has already checked that 12-digit EAN values are digits.
             var text = symbology == BarcodeSymbology.Ean13 && value.Length == 12
-                ? value + (10 - value.Select((c, i) => (c - '0') * (i % 2 == 0 ? 1 : 3)).Sum() % 10) % 10
+                ? OneDimensionalCodeWriter.CalculateChecksumDigitModulo10(value)
                 : value;
             return new LinearBarcode(modules, text);
         }
