@@ -431,9 +431,8 @@ public partial class MainWindowViewModel : ObservableObject
         }
 
         ReportTree.Add(root);
-        // The new nodes keep the canvas selection (the root stands for the report itself).
-        ReportTreeSelection = root.Children.SelectMany(node => node.Children.Prepend(node)).Prepend(root)
-            .FirstOrDefault(node => ReferenceEquals(node.Band, SelectedBand) && ReferenceEquals(node.Control, Selected));
+        // The new nodes keep the canvas selection.
+        SyncReportTreeSelection();
         _syncingTree = false;
         OnPropertyChanged(nameof(ReportSummary));
     }

@@ -186,12 +186,15 @@ public partial class MainWindowViewModel : ObservableObject
         UpdateRulerMarks();
         _lastEditKey = null;
         NotifySelectionChanged();
+        SyncReportTreeSelection();
+    }
 
-        // El árbol del reporte sigue a la selección sin volver a seleccionar.
+    /// <summary>El árbol del reporte sigue a la selección sin volver a seleccionar (la raíz es el reporte).</summary>
+    private void SyncReportTreeSelection()
+    {
         _syncingTree = true;
-        ReportTreeSelection = ReportTree.SelectMany(root => root.Children)
-            .SelectMany(node => node.Children.Prepend(node))
-            .FirstOrDefault(node => ReferenceEquals(node.Band, band) && ReferenceEquals(node.Control, control));
+        ReportTreeSelection = ReportTree.SelectMany(root => root.Children.SelectMany(node => node.Children.Prepend(node)).Prepend(root))
+            .FirstOrDefault(node => ReferenceEquals(node.Band, SelectedBand) && ReferenceEquals(node.Control, Selected));
         _syncingTree = false;
     }
 

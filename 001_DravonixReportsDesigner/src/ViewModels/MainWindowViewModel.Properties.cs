@@ -33,9 +33,7 @@ public partial class MainWindowViewModel
         NotifySelectionChanged();
         RefreshReportProperties();
         // The outline follows to its root, which stands for the report.
-        _syncingTree = true;
-        ReportTreeSelection = ReportTree.FirstOrDefault();
-        _syncingTree = false;
+        SyncReportTreeSelection();
     }
 
     public string ReportNameText
