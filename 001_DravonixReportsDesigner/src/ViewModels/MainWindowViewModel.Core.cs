@@ -281,22 +281,30 @@ public partial class MainWindowViewModel : ObservableObject
     /// <summary>Abre un .orpt; si no se puede leer, el reporte actual se queda como estaba.</summary>
     public async Task OpenPathAsync(string path)
     {
-        ReportDocument document;
-        try
-        {
-            await using var stream = File.OpenRead(path);
-            document = await OrptSerializer.DeserializeAsync(stream);
-        }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException
-            or NotSupportedException or InvalidDataException)
+        if (await ReadReportAsync(path, L.T("No se pudo abrir el reporte")) is not { } document)
         {
             StatusText = L.T("No se pudo abrir el reporte");
-            if (Dialogs != null) await Dialogs.ShowMessageAsync(L.T("No se pudo abrir el reporte"), ex.Message, MessageKind.Error);
             return;
         }
         _embeddedSave = null;
         LoadDocument(document, path);
         StatusText = path;
+    }
+
+    /// <summary>Lee un .orpt; si no se puede, lo dice en un mensaje titulado <paramref name="failure"/> y devuelve null.</summary>
+    private async Task<ReportDocument?> ReadReportAsync(string path, string failure)
+    {
+        try
+        {
+            await using var stream = File.OpenRead(path);
+            return await OrptSerializer.DeserializeAsync(stream);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException
+            or NotSupportedException or InvalidDataException)
+        {
+            if (Dialogs != null) await Dialogs.ShowMessageAsync(failure, ex.Message, MessageKind.Error);
+            return null;
+        }
     }
 
     /// <summary>Edición de un subreporte incluido: Guardar lo devuelve por <paramref name="save"/>.</summary>
@@ -501,19 +509,7 @@ public partial class MainWindowViewModel : ObservableObject
     {
         if (Dialogs is null) return;
         var path = await Dialogs.PickOpenFileAsync(L.T("Subreporte"), "Reporte Dravonix (*.orpt)", "*.orpt");
-        if (path is null) return;
-        ReportDocument report;
-        try
-        {
-            await using var stream = File.OpenRead(path);
-            report = await OrptSerializer.DeserializeAsync(stream);
-        }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException
-            or NotSupportedException or InvalidDataException)
-        {
-            await Dialogs.ShowMessageAsync(L.T("No se pudo abrir el subreporte"), ex.Message, MessageKind.Error);
-            return;
-        }
+        if (path is null || await ReadReportAsync(path, L.T("No se pudo abrir el subreporte")) is not { } report) return;
         var main = MainSourceDef;
         var source = report.DataSources.FirstOrDefault(d => d.Name == report.MainDataSource) ?? report.DataSources.FirstOrDefault();
         var common = main is null || source is null ? [] : main.Fields.Select(f => f.Name)
