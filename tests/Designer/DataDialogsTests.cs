@@ -142,41 +142,6 @@ public sealed class DataDialogsTests : IDisposable
         Assert.Equal(["id", "nombre", "ciudad", "pedidos_id", "cliente_id", "total"], source.Fields.Select(f => f.Name));
     }
 
-    /// <summary>Dialogs that run the verify dialog as a user would; nothing else is asked.</summary>
-    private sealed class VerifyingUser(string replacement) : IDesignerDialogs
-    {
-        public VerifyDatabaseViewModel? Model;
-
-        public async Task<string?> ShowVerifyDatabaseAsync(VerifyDatabaseViewModel model)
-        {
-            Model = model;
-            await model.VerifyAsync();
-            if (model.StatusIsError) return null;
-            model.Issues.Single().Replacement = replacement;
-            model.ApplyCommand.Execute(null);
-            return model.ResultJson;
-        }
-
-        public Task ShowMessageAsync(string title, string message, MessageKind kind = MessageKind.Info) => Task.CompletedTask;
-        public Task<string?> PickOpenFileAsync(string title, string filterName, params string[] patterns) => throw new NotSupportedException();
-        public Task<string?> PickSaveFileAsync(string title, string suggestedName, string defaultExtension, params (string name, string pattern)[] types) => throw new NotSupportedException();
-        public Task<bool?> AskYesNoCancelAsync(string title, string message) => throw new NotSupportedException();
-        public Task<string?> ShowTemplateGalleryAsync() => throw new NotSupportedException();
-        public Task<ReportWizardOptions?> ShowReportWizardAsync(ReportDocument document) => throw new NotSupportedException();
-        public Task<PageSettings?> ShowPageSetupAsync(PageSettings current) => throw new NotSupportedException();
-        public void CloseMainWindow() => throw new NotSupportedException();
-        public Task OpenWithSystemAsync(string path) => throw new NotSupportedException();
-        public Task ShowFormulasAsync() => throw new NotSupportedException();
-        public Task<bool> ShowConnectionAsync(ReportDocument document) => throw new NotSupportedException();
-        public Task<Dictionary<string, object?>?> PromptParametersAsync(ReportDocument document, IReadOnlyDictionary<string, object?> previous) => throw new NotSupportedException();
-        public Task<bool> ShowLinkTablesAsync(ReportDocument document) => throw new NotSupportedException();
-        public Task EditEmbeddedReportAsync(ReportDocument report, Action<ReportDocument> save) => throw new NotSupportedException();
-        public Task ShowParametersAsync() => throw new NotSupportedException();
-        public Task ShowAboutAsync() => throw new NotSupportedException();
-        public Task SetClipboardTextAsync(string text) => throw new NotSupportedException();
-        public Task<string?> GetClipboardTextAsync() => throw new NotSupportedException();
-    }
-
     private MainWindowViewModel ReportOnClientes(IDesignerDialogs dialogs)
     {
         var vm = new MainWindowViewModel(new UserSettings()) { Dialogs = dialogs };
@@ -196,7 +161,7 @@ public sealed class DataDialogsTests : IDisposable
     [Fact]
     public async Task Verify_database_replaces_a_renamed_column_everywhere_and_undo_brings_it_back()
     {
-        var vm = ReportOnClientes(new VerifyingUser("municipio"));
+        var vm = ReportOnClientes(new UserDialogs { Replacement = "municipio" });
         Exec("ALTER TABLE clientes RENAME COLUMN ciudad TO municipio;");
 
         await vm.VerifyDatabaseCommand.ExecuteAsync(null);
@@ -210,14 +175,14 @@ public sealed class DataDialogsTests : IDisposable
     [Fact]
     public async Task Verify_database_shows_why_a_source_could_not_be_read()
     {
-        var user = new VerifyingUser("municipio");
+        var user = new UserDialogs { Replacement = "municipio" };
         var vm = ReportOnClientes(user);
         Exec("DROP TABLE clientes;");
 
         await vm.VerifyDatabaseCommand.ExecuteAsync(null);
 
-        Assert.True(user.Model!.StatusIsError);
-        Assert.Contains("no such table", user.Model.Status);
+        Assert.True(user.Verified!.StatusIsError);
+        Assert.Contains("no such table", user.Verified.Status);
         Assert.Equal("clientes.ciudad", SourceOfFld1(vm));
     }
 

@@ -2,7 +2,6 @@ using System.Text;
 using Dravonix.Reports.Core;
 using Dravonix.Reports.Designer;
 using Dravonix.Reports.Designer.Localization;
-using Dravonix.Reports.Designer.Services;
 using Dravonix.Reports.Designer.ViewModels;
 
 namespace Dravonix.Reports.Tests.Designer;
@@ -10,38 +9,6 @@ namespace Dravonix.Reports.Tests.Designer;
 /// <summary>The File menu's jobs, with dialogs that answer as a user would.</summary>
 public sealed class FileMenuTests : IDisposable
 {
-    /// <summary>Answers in the order they are asked; a question nobody queued an answer for fails the test.</summary>
-    private sealed class UserDialogs : IDesignerDialogs
-    {
-        public Queue<string?> Files { get; } = new();
-        public Queue<bool?> Answers { get; } = new();
-        public string? Template;
-        public ReportWizardOptions? Wizard;
-        public PageSettings? Page;
-        public List<string> Messages { get; } = [];
-        public bool Closed;
-
-        public Task<string?> PickOpenFileAsync(string title, string filterName, params string[] patterns) => Task.FromResult(Files.Dequeue());
-        public Task<string?> PickSaveFileAsync(string title, string suggestedName, string defaultExtension, params (string name, string pattern)[] types) => Task.FromResult(Files.Dequeue());
-        public Task ShowMessageAsync(string title, string message, MessageKind kind = MessageKind.Info) { Messages.Add(title); return Task.CompletedTask; }
-        public Task<bool?> AskYesNoCancelAsync(string title, string message) => Task.FromResult(Answers.Dequeue());
-        public Task<string?> ShowTemplateGalleryAsync() => Task.FromResult(Template);
-        public Task<ReportWizardOptions?> ShowReportWizardAsync(ReportDocument document) => Task.FromResult(Wizard);
-        public Task<PageSettings?> ShowPageSetupAsync(PageSettings current) => Task.FromResult(Page);
-        public void CloseMainWindow() => Closed = true;
-        public Task OpenWithSystemAsync(string path) => throw new NotSupportedException();
-        public Task ShowFormulasAsync() => throw new NotSupportedException();
-        public Task<bool> ShowConnectionAsync(ReportDocument document) => throw new NotSupportedException();
-        public Task<Dictionary<string, object?>?> PromptParametersAsync(ReportDocument document, IReadOnlyDictionary<string, object?> previous) => throw new NotSupportedException();
-        public Task<bool> ShowLinkTablesAsync(ReportDocument document) => throw new NotSupportedException();
-        public Task EditEmbeddedReportAsync(ReportDocument report, Action<ReportDocument> save) => throw new NotSupportedException();
-        public Task<string?> ShowVerifyDatabaseAsync(VerifyDatabaseViewModel model) => throw new NotSupportedException();
-        public Task ShowParametersAsync() => throw new NotSupportedException();
-        public Task ShowAboutAsync() => throw new NotSupportedException();
-        public Task SetClipboardTextAsync(string text) => throw new NotSupportedException();
-        public Task<string?> GetClipboardTextAsync() => throw new NotSupportedException();
-    }
-
     private readonly DirectoryInfo _dir = Directory.CreateTempSubdirectory("file-menu-tests");
     private readonly UserDialogs _user = new();
     private readonly MainWindowViewModel _vm;
@@ -147,7 +114,7 @@ public sealed class FileMenuTests : IDisposable
 
         await _vm.OpenCommand.ExecuteAsync(null);
 
-        Assert.Equal([L.T("No se pudo abrir el reporte")], _user.Messages);
+        Assert.Equal([L.T("No se pudo abrir el reporte")], _user.Messages.Select(m => m.Title));
         Assert.Same(current, _vm.Document);
     }
 
@@ -207,7 +174,7 @@ public sealed class FileMenuTests : IDisposable
         Assert.Single(_vm.Bands);
         Assert.True(_vm.IsDirty);
         Assert.Equal(L.F("Importado de Crystal: {0} secciones, {1} fórmulas, {2} parámetros.", 1, 0, 0), _vm.StatusText);
-        Assert.Equal([L.T("Importado con observaciones")], _user.Messages);
+        Assert.Equal([L.T("Importado con observaciones")], _user.Messages.Select(m => m.Title));
     }
 
     [Fact]

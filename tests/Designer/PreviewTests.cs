@@ -1,8 +1,6 @@
-using System.Reflection;
 using Avalonia.Skia;
 using Dravonix.Reports.Core;
 using Dravonix.Reports.Designer;
-using Dravonix.Reports.Designer.Services;
 using Dravonix.Reports.Designer.ViewModels;
 using Dravonix.Reports.Tests.Rendering;
 
@@ -12,25 +10,11 @@ namespace Dravonix.Reports.Tests.Designer;
 /// grand total on a page of its own).</summary>
 public sealed class PreviewTests : IDisposable
 {
-    /// <summary>The user's answers: the save picker returns <see cref="SavePath"/>; messages are kept.</summary>
-    public class User : DispatchProxy
-    {
-        public string? SavePath;
-        public List<string> Messages { get; } = [];
-
-        protected override object? Invoke(MethodInfo? method, object?[]? args)
-        {
-            if (method!.Name == nameof(IDesignerDialogs.ShowMessageAsync)) Messages.Add((string)args![1]!);
-            return method.Name == nameof(IDesignerDialogs.PickSaveFileAsync) ? Task.FromResult(SavePath) : Task.CompletedTask;
-        }
-    }
-
     // Preview pages are Avalonia bitmaps: they need a renderer, not an application.
     static PreviewTests() => SkiaPlatform.Initialize();
 
     private readonly DirectoryInfo _dir = Directory.CreateTempSubdirectory("preview-tests");
-    private readonly IDesignerDialogs _dialogs = DispatchProxy.Create<IDesignerDialogs, User>();
-    private User Answers => (User)_dialogs;
+    private readonly UserDialogs _user = new();
 
     public void Dispose() => _dir.Delete(true);
 
@@ -39,7 +23,7 @@ public sealed class PreviewTests : IDisposable
     private async Task<MainWindowViewModel> DesignerWith(ReportDocument report)
     {
         await File.WriteAllTextAsync(PathOf("ventas.orpt"), OrptSerializer.Serialize(report));
-        var vm = new MainWindowViewModel(new UserSettings()) { Dialogs = _dialogs };
+        var vm = new MainWindowViewModel(new UserSettings()) { Dialogs = _user };
         await vm.OpenPathAsync(PathOf("ventas.orpt"));
         return vm;
     }
@@ -79,23 +63,23 @@ public sealed class PreviewTests : IDisposable
     public async Task Export_writes_the_chosen_format_or_the_one_of_the_file_name(string? choice, string file, string start)
     {
         var vm = await DesignerWith(SampleReport.Create(SampleReport.CreateDatabase(_dir.FullName)));
-        Answers.SavePath = PathOf(file);
+        _user.Files.Enqueue(PathOf(file));
 
         await vm.ExportCommand.ExecuteAsync(MainWindowViewModel.ExportChoices.FirstOrDefault(c => c.Title == choice));
 
-        Assert.StartsWith(start, await File.ReadAllTextAsync(Answers.SavePath), StringComparison.OrdinalIgnoreCase);
-        Assert.Equal(Answers.SavePath, vm.StatusText);
+        Assert.StartsWith(start, await File.ReadAllTextAsync(PathOf(file)), StringComparison.OrdinalIgnoreCase);
+        Assert.Equal(PathOf(file), vm.StatusText);
     }
 
     [Fact]
     public async Task Export_failure_shows_its_message()
     {
         var vm = await DesignerWith(SampleReport.Create(PathOf("no-existe.db")));
-        Answers.SavePath = PathOf("informe.pdf");
+        _user.Files.Enqueue(PathOf("informe.pdf"));
 
         await vm.ExportCommand.ExecuteAsync(MainWindowViewModel.ExportChoices[0]);
 
-        Assert.Contains("Ventas", Assert.Single(Answers.Messages));
+        Assert.Contains("Ventas", Assert.Single(_user.Messages).Text);
     }
 
     [Fact]

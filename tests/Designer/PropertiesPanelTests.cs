@@ -1,7 +1,5 @@
-using System.Reflection;
 using Dravonix.Reports.Core;
 using Dravonix.Reports.Designer;
-using Dravonix.Reports.Designer.Services;
 using Dravonix.Reports.Designer.ViewModels;
 
 namespace Dravonix.Reports.Tests.Designer;
@@ -9,16 +7,9 @@ namespace Dravonix.Reports.Tests.Designer;
 /// <summary>The rules behind the edits of the properties panel and the field explorer.</summary>
 public class PropertiesPanelTests
 {
-    /// <summary>Dialogs that answer yes to every question.</summary>
-    public class YesDialogs : DispatchProxy
-    {
-        protected override object? Invoke(MethodInfo? method, object?[]? args) =>
-            method!.Name == nameof(IDesignerDialogs.AskYesNoCancelAsync) ? Task.FromResult<bool?>(true) : Task.CompletedTask;
-    }
-
     private static MainWindowViewModel Designer(ReportDocument document)
     {
-        var vm = new MainWindowViewModel(new UserSettings()) { Dialogs = DispatchProxy.Create<IDesignerDialogs, YesDialogs>() };
+        var vm = new MainWindowViewModel(new UserSettings()) { Dialogs = new UserDialogs() };
         vm.LoadEmbedded(document, _ => { });
         return vm;
     }
@@ -108,6 +99,7 @@ public class PropertiesPanelTests
         var node = vm.Explorer.SelectMany(n => n.Children).Single(n => n.Value == "Clientes");
         Assert.True(node.IsSource);
 
+        ((UserDialogs)vm.Dialogs!).Answers.Enqueue(true);
         await vm.RemoveDataSourceCommand.ExecuteAsync(node);
 
         Assert.DoesNotContain("Clientes.Nombre", ExplorerValues(vm));
