@@ -67,12 +67,11 @@ public partial class MainWindow : Window, IDesignerDialogs
         if (!pt.Properties.IsLeftButtonPressed || e.ClickCount > 1)
             return;
         // The pointer tool and unavailable palette items yield no payload. An Explorer node needs
-        // to be insertable, a special field or a data source (its node is a Folder with the source name).
+        // to be insertable, a special field or a data source.
         object? payload = (e.Source as StyledElement)?.DataContext switch
         {
             ToolboxItem t when t.IsAvailable && t.Kind != ToolKind.Pointer => t,
-            ExplorerNode n when n.IsInsertable || n.IsSource || n.Kind == ExplorerNodeKind.Special
-                || n is { Kind: ExplorerNodeKind.Folder, Value: not null } => n,
+            ExplorerNode n when n.IsInsertable || n.IsSource || n.Kind == ExplorerNodeKind.Special => n,
             _ => null,
         };
         _dragPayload = payload;
