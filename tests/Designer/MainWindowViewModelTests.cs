@@ -47,6 +47,17 @@ public class MainWindowViewModelTests
     }
 
     [Fact]
+    public void A_chart_on_a_main_source_without_fields_gets_the_default_suggestion()
+    {
+        var vm = NewDesigner();
+        vm.Document.DataSources.Add(new ReportDataSourceDef { Name = "Ventas", Query = "SELECT * FROM Ventas" });
+        vm.Document.MainDataSource = "Ventas";
+        vm.InsertChartCommand.Execute(null);
+        var chart = Assert.Single(vm.Document.Bands.SelectMany(b => b.Controls).OfType<ChartControl>());
+        Assert.Equal(("Datos.Categoria", "Datos.Monto"), (chart.CategoryField, chart.ValueField));
+    }
+
+    [Fact]
     public async Task Opening_an_orpt_loads_it_and_a_garbled_one_keeps_the_current_report()
     {
         var dir = Directory.CreateTempSubdirectory("designer-tests");

@@ -451,10 +451,10 @@ public partial class MainWindowViewModel : ObservableObject
         StatusText = L.T("Mapa insertado: elige el mapa (El Salvador, Centroamérica, Mundo…), el campo con la región y el valor en Propiedades.");
     }
 
-    /// <summary>Una categoría, una serie (si la hay) y una medida tomadas de la fuente principal o, si no existe, de la primera fuente con campos.</summary>
+    /// <summary>Una categoría, una serie (si la hay) y una medida tomadas de la fuente principal o, si no existe o no tiene campos, de la primera fuente con campos.</summary>
     private (string Primary, string? Secondary, string Value) SuggestFields()
     {
-        var source = Document.DataSources.FirstOrDefault(d => d.Name == Document.MainDataSource)
+        var source = Document.DataSources.FirstOrDefault(d => d.Name == Document.MainDataSource && d.Fields.Count > 0)
                      ?? Document.DataSources.FirstOrDefault(d => d.Fields.Count > 0);
         if (source is null) return ("Datos.Categoria", null, "Datos.Monto");
 
