@@ -168,10 +168,10 @@ public static class ReportTemplates
     /// </summary>
     private static double Body(ReportDocument doc) => doc.Page.EffectiveWidthMm - doc.Page.Margins.Left - doc.Page.Margins.Right;
 
-    /// <summary>Reparte el ancho útil entre columnas proporcionales.</summary>
-    private static void Columns(ReportDocument doc, string source, IReadOnlyList<Column> columns, Band titles, Band detail, Band? totals)
+    /// <summary>Reparte el ancho útil, menos los últimos reserved mm, entre columnas proporcionales.</summary>
+    private static void Columns(ReportDocument doc, string source, IReadOnlyList<Column> columns, Band titles, Band detail, Band? totals, double reserved = 0)
     {
-        var body = Body(doc);
+        var body = Body(doc) - reserved;
         // Column widths are relative weights scaled to fill the body exactly. The consumer sales
         // book weights add up to 192, so a 186 mm body gives a factor of 0.96875 and the date
         // column of weight 22 becomes about 21.3 mm. An empty column list makes the divisor zero
@@ -576,7 +576,7 @@ public static class ReportTemplates
         Columns(d, "Mayor",
         [
             new("Fecha", "Fecha", 20, "DateTime"), new("Partida", "Partida", 15, "Int32"), new("Concepto", "Concepto", 70), new("Debe", "Debe", 25, "Decimal", true), new("Haber", "Haber", 25, "Decimal", true)
-        ], titles, detail, accountFooter);
+        ], titles, detail, accountFooter, reserved: 25);
         // Balance per row is the opening balance plus the running sum of Debe minus Haber for the
         // current account. An opening balance of 100.00, then a row with Debe 50 and one with
         // Haber 30, shows 150.00 and then 120.00.

@@ -17,6 +17,14 @@ public class ReportBuildersTests
         }
     }
 
+    [Fact]
+    public void General_ledger_columns_leave_room_for_the_balance()
+    {
+        var detail = ReportTemplates.Create("mayor").Bands.Single(b => b.Kind == BandKind.Detail);
+        var balance = detail.Controls.Single(c => c.Name == "saldo");
+        Assert.All(detail.Controls.Where(c => c != balance), c => Assert.True(c.X + c.Width <= balance.X, c.Name));
+    }
+
     private static ReportDocument Sales(params (string Name, string Type)[] fields) => new()
     {
         DataSources = [new ReportDataSourceDef { Name = "Ventas", Fields = fields.Select(f => new ReportFieldDef { Name = f.Name, Type = f.Type }).ToList() }],
