@@ -581,6 +581,8 @@ public partial class BandViewModel : ObservableObject
         OnPropertyChanged(nameof(Unit));
         OnPropertyChanged(nameof(UnitSymbol));
         OnPropertyChanged(nameof(HeightText));
+        OnPropertyChanged(nameof(ColumnGapText));
+        OnPropertyChanged(nameof(HierarchyIndentText));
         // Each control rebuilds its own unit-dependent text as well.
         foreach (var control in Controls) control.RefreshUnit();
     }

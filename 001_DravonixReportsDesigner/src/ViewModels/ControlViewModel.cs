@@ -1677,6 +1677,12 @@ public partial class ControlViewModel(MainWindowViewModel owner, BandViewModel b
         OnPropertyChanged(nameof(YText));
         OnPropertyChanged(nameof(WidthText));
         OnPropertyChanged(nameof(HeightText));
+        OnPropertyChanged(nameof(EndYText));
+        OnPropertyChanged(nameof(IndentLeftText));
+        OnPropertyChanged(nameof(IndentRightText));
+        OnPropertyChanged(nameof(FirstLineIndentText));
+        OnPropertyChanged(nameof(CellWidthMmText));
+        OnPropertyChanged(nameof(RowHeaderWidthText));
     }
 
     /// <summary>
