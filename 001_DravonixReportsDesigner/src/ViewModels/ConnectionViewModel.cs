@@ -483,6 +483,13 @@ public partial class ConnectionViewModel : ObservableObject
         SourceName = SafeName(value.Name);
     }
 
+    partial void OnQueryChanged(string value)
+    {
+        // A changed query makes the fields read from the previous one stale, so Add queries again.
+        _discoveredFields = new();
+        FieldsText = null;
+    }
+
     private static readonly Dictionary<DbEngine, string> Colors = new()
     {
         [DbEngine.SqlServer] = "#B4232E",
