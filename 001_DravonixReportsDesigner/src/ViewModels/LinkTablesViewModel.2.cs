@@ -99,8 +99,11 @@ public partial class LinkTablesViewModel : ObservableObject
             var data = await provider.QueryAsync(connection, CredentialStore.Get(connection.Id), sql, new Dictionary<string, object>(), maxRows: 1);
             var columns = data.Columns.Cast<System.Data.DataColumn>().Select(c => c.ColumnName).ToList();
 
-            // The alias comes from the current count, so the third table added gets "t3".
-            var linked = new LinkedTable(table, sql["SELECT * FROM ".Length..].Trim(), $"t{Tables.Count + 1}", columns);
+            // The alias starts from the current count, so the third table added gets "t3", and skips
+            // any alias a remaining table still uses.
+            var aliasNumber = Tables.Count + 1;
+            while (Tables.Any(t => t.Alias == $"t{aliasNumber}")) aliasNumber++;
+            var linked = new LinkedTable(table, sql["SELECT * FROM ".Length..].Trim(), $"t{aliasNumber}", columns);
             Tables.Add(linked);
             AllColumns.AddRange(columns.Select(c => table.Name + "." + c));
 
