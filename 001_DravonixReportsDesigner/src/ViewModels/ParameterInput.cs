@@ -259,10 +259,14 @@ public partial class ParameterInput : ObservableObject
         // The report's own options always come first, then the query rows.
         foreach (ParameterOption option in Model.Options)
         {
+            object? optionValue = Engine.ParameterValues.Parse(Model.Type, option.Value);
             Choices.Add(new ParameterChoice(
                 this,
-                Engine.ParameterValues.Parse(Model.Type, option.Value),
-                string.IsNullOrEmpty(option.Description) ? option.Value : option.Value + " — " + option.Description));
+                optionValue,
+                string.IsNullOrEmpty(option.Description) ? option.Value : option.Value + " — " + option.Description)
+            {
+                IsChecked = checkedValues.Any(v => Evaluator.Compare(v, optionValue, Culture) == 0),
+            });
         }
 
         foreach ((object? value, string text) in items)
