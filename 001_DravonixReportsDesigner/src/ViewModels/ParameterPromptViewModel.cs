@@ -17,6 +17,9 @@ public partial class ParameterPromptViewModel : ObservableObject
 {
     private readonly ReportDocument _document;
 
+    // The newest load started for each input; only that load may update the input.
+    private readonly Dictionary<ParameterInput, int> _loadVersions = new();
+
     /// <summary>Inicializa una nueva instancia de la clase.</summary>
     public ParameterPromptViewModel(ReportDocument document, IReadOnlyDictionary<string, object?>? previous)
     {
@@ -104,6 +107,8 @@ public partial class ParameterPromptViewModel : ObservableObject
             return;
         }
 
+        int version = _loadVersions.TryGetValue(input, out int last) ? last + 1 : 1;
+        _loadVersions[input] = version;
         input.IsLoading = true;
         try
         {
@@ -127,15 +132,26 @@ public partial class ParameterPromptViewModel : ObservableObject
 
                 return (value, text);
             }).ToList();
+            if (_loadVersions[input] != version)
+            {
+                return;
+            }
+
             input.ReplaceChoices(items);
         }
         catch (Exception ex) when (ex is DbException or InvalidOperationException or IOException or NotSupportedException or ArgumentException or TimeoutException)
         {
-            input.Error = L.T("No se pudo cargar la lista: ") + ex.Message;
+            if (_loadVersions[input] == version)
+            {
+                input.Error = L.T("No se pudo cargar la lista: ") + ex.Message;
+            }
         }
         finally
         {
-            input.IsLoading = false;
+            if (_loadVersions[input] == version)
+            {
+                input.IsLoading = false;
+            }
         }
     }
 
