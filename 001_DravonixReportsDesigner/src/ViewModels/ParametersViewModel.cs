@@ -479,7 +479,7 @@ public sealed class SqlExpressionViewModel : ReportListItem
         {
             // SafeName-style cleanup so the result is always a usable field name.
             var clean = new string((value ?? string.Empty).Where(c => char.IsLetterOrDigit(c) || c == '_').ToArray());
-            if (clean.Length == 0 || clean == Model.Name) return;
+            if (clean.Length == 0 || clean == Model.Name || _source.Fields.Any(f => f.Name == clean)) return;
             Change("sqlexpr", nameof(NameText), () =>
             {
                 // Keep the source in sync: bindings use the expression's name.
