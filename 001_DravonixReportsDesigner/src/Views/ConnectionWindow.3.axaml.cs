@@ -11,7 +11,17 @@ public partial class ConnectionWindow : Window
     /// When the owner is not a MainWindow, the completed task lets Cancel return to false before
     /// the handler yields, so the window closes.
     /// </summary>
-    protected override async void OnClosing(WindowClosingEventArgs e) { e.Cancel = true; await (Owner is MainWindow m ? m.ShutdownAsync() : Task.CompletedTask); e.Cancel = false; }
+    private bool _closeAllowed;
+    protected override async void OnClosing(WindowClosingEventArgs e)
+    {
+        if (_closeAllowed) return;
+        e.Cancel = true;
+        var shutdown = Owner is MainWindow m ? m.ShutdownAsync() : Task.CompletedTask;
+        if (shutdown.IsCompleted) { await shutdown; e.Cancel = false; return; }
+        await shutdown;
+        _closeAllowed = true;
+        Close();
+    }
     private async void OnBrowse(object? sender, RoutedEventArgs e)
     {
         if (StorageProvider is null) return;
