@@ -55,7 +55,7 @@ public partial class MainWindow : Window, IDesignerDialogs
             Spacing = 10
         };
         button.Content = panel;
-        panel.Bind(Visual.OpacityProperty, new Binding("IsBusy"));
+        panel.Bind(Visual.OpacityProperty, new Binding("!IsBusy"));
 
         var icon = new Image();
         panel.Children.Add(icon);
