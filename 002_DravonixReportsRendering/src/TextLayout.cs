@@ -105,9 +105,10 @@ internal static class TextLayout
                 // Only the first line is narrowed by the indent, down to no less than 1 unit.
                 var first = Wrap(paint, paragraph, Math.Max(1, maxWidth - firstLineIndent));
                 wrapped.Add(first[0]);
-                // Wrap rejoins words with single spaces, so its first line is a prefix of the
-                // paragraph.
-                var rest = paragraph[Math.Min(paragraph.Length, first[0].Length)..].TrimStart();
+                // Wrap rejoins words with single spaces and drops leading spaces, so its first line
+                // is a prefix of the paragraph once those leading spaces are skipped.
+                int lead = paragraph.Length - paragraph.TrimStart(' ').Length;
+                var rest = paragraph[Math.Min(paragraph.Length, lead + first[0].Length)..].TrimStart();
                 if (rest.Length > 0) wrapped.AddRange(Wrap(paint, rest, maxWidth));
             }
             else
