@@ -147,7 +147,7 @@ public static class ReportWizard
         // The label spans the columns before the first totalled one, less 1 mm: a first total at
         // index 3 with 30 mm columns gives 89 mm. It is at least one column wide, and never below
         // 20 mm.
-        double labelWidth = sums.Count > 0 ? Math.Max(column, fields.IndexOf(sums[0]) * column) - 1 : width;
+        double labelWidth = sums.Count > 0 ? Math.Max(column, sums.Min(f => fields.IndexOf(f)) * column) - 1 : width;
         band.Controls.Add(new TextControl { Name = "etiqueta" + band.Name, Text = label, Y = 1.5, Width = Math.Max(20, labelWidth), Height = 5,
             Style = new TextStyle { FontSizePt = fontSize, Bold = true } });
         foreach (string f in sums)
