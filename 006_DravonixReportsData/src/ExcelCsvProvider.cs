@@ -187,7 +187,7 @@ public sealed class ExcelCsvProvider : IReportDataProvider
                 // A column is decimal only if every non-blank value parses under the invariant
                 // culture, with '.' as the decimal point. Otherwise dates are tried, then string.
                 // A column with no values becomes string.
-                if (sample.Count > 0 && sample.All(s => decimal.TryParse(s, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out _)))
+                if (sample.Count > 0 && sample.All(s => decimal.TryParse(s, System.Globalization.NumberStyles.Number & ~System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.InvariantCulture, out _)))
                 {
                     type = typeof(decimal);
                     foreach (var r in rows) r[c] = r[c] is string s && s.Length > 0 ? decimal.Parse(s, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture) : null!;
