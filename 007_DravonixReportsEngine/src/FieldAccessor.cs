@@ -44,7 +44,9 @@ public static class FieldAccessor
     public static bool HasMember(object target, string name) => target switch
     {
         DataRow row => row.Table.Columns.Contains(name),
+        DataRowView view => view.Row.Table.Columns.Contains(name),
         IDictionary<string, object?> dict => dict.Keys.Any(k => string.Equals(k, name, StringComparison.OrdinalIgnoreCase)),
+        IDictionary legacy => legacy.Keys.Cast<object?>().Any(k => string.Equals(k?.ToString(), name, StringComparison.OrdinalIgnoreCase)),
         JsonElement json when json.ValueKind == JsonValueKind.Object => TryGetJsonProperty(json, name, out _),
         _ => FindProperty(target.GetType(), name) is not null,
     };
