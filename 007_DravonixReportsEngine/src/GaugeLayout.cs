@@ -150,7 +150,7 @@ internal static class GaugeLayout
 
         // The minimum includes 0 so column bars can grow from a zero line. A flat series gets a
         // span of 1. Example: 3, 5, 8 gives min 0 and max 8, and Py(8) is the top edge.
-        decimal min = Math.Min(0m, values.Min()), max = values.Max();
+        decimal min = Math.Min(0m, values.Min()), max = Math.Max(0m, values.Max());
         if (max == min) max = min + 1;
         double Py(decimal v) => y + h - (double)((v - min) / (max - min)) * h;
         // A single value is centred horizontally.
