@@ -109,13 +109,13 @@ public static class ParameterValues
                 }
                 break;
             case ParameterType.Date:
-                if (DateTime.TryParse(raw, invariant, DateTimeStyles.None, out DateTime date))
+                if (DateTime.TryParseExact(raw, "d/M/yyyy", invariant, DateTimeStyles.None, out DateTime date))
                 {
                     return date;
                 }
-                // The invariant parse reads month first, so the exact dd/MM/yyyy form applies only
-                // when that parse fails, for example when the day is above 12.
-                if (DateTime.TryParseExact(raw, "dd/MM/yyyy", invariant, DateTimeStyles.None, out date))
+                // The invariant parse reads month first, so it applies only when the exact
+                // d/M/yyyy form does not match, for example for ISO dates.
+                if (DateTime.TryParse(raw, invariant, DateTimeStyles.None, out date))
                 {
                     return date;
                 }
