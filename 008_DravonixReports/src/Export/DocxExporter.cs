@@ -33,9 +33,9 @@ public static class DocxExporter
             for (var p = 0; p < report.Pages.Count; p++)
             {
                 cancellationToken.ThrowIfCancellationRequested();
-                // Each page's vertical tracking restarts at the top margin. The section's top
+                // Each page's vertical tracking restarts at the page's top edge. The section's top
                 // margin is 0, so the first line's spacing-before is what carries that margin.
-                var prevBottom = page.Margins.Top;
+                var prevBottom = 0d;
                 var lines = ExportLayout.Lines(report.Pages[p].Elements.Where(e => e is not LayoutLine and not LayoutBox));
 
                 if (lines.Count == 0)
