@@ -171,7 +171,7 @@ public static class HtmlExporter
         var sb = new StringBuilder();
         // Single quotes are stripped because the family name sits inside single quotes within a
         // double-quoted style attribute.
-        sb.Append("font-family:'").Append(style.FontFamily.Replace("'", string.Empty, StringComparison.Ordinal)).Append("',Arial,'Liberation Sans',sans-serif;");
+        sb.Append("font-family:'").Append(WebUtility.HtmlEncode(style.FontFamily.Replace("'", string.Empty, StringComparison.Ordinal))).Append("',Arial,'Liberation Sans',sans-serif;");
         sb.Append("font-size:").Append(style.FontSizePt.ToString("0.##", inv)).Append("pt;");
         if (style.Bold) { sb.Append("font-weight:bold;"); }
         if (style.Italic) { sb.Append("font-style:italic;"); }
