@@ -98,8 +98,18 @@ internal static partial class PdfSignatureFields
         }
 
         string fieldsText = string.Join(" ", fieldNumbers.Select(r => $"{r} 0 R"));
-        string rootDict = InsertBeforeEnd(catalogue, $" /AcroForm << /Fields [{fieldsText}] /SigFlags 1 >>");
-        Append(builder, newOffsets, baseOffset, rootNumber, rootDict);
+        // An existing form, inline in the catalogue or in its own object, keeps its fields and gets
+        // the new ones appended to its /Fields array.
+        Match formRef = Regex.Match(catalogue, @"/AcroForm\s+(\d+)\s+0\s+R");
+        int formNumber = formRef.Success ? int.Parse(formRef.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture) : rootNumber;
+        string formDict = objects.GetValueOrDefault(formNumber, string.Empty);
+        Match fieldsMatch = Regex.Match(formDict, @"/Fields\s*\[([^\]]*)\]");
+        bool merge = (formRef.Success || catalogue.Contains("/AcroForm", StringComparison.Ordinal)) && fieldsMatch.Success;
+        string rootDict = merge
+            ? formDict.Remove(fieldsMatch.Index, fieldsMatch.Length)
+                      .Insert(fieldsMatch.Index, $"/Fields [{fieldsMatch.Groups[1].Value.Trim()} {fieldsText}]")
+            : InsertBeforeEnd(catalogue, $" /AcroForm << /Fields [{fieldsText}] /SigFlags 1 >>");
+        Append(builder, newOffsets, baseOffset, merge ? formNumber : rootNumber, rootDict);
 
         long xrefOffset = baseOffset + Encoding.Latin1.GetByteCount(builder.ToString());
         builder.Append("xref\n");
