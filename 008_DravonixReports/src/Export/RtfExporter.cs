@@ -32,9 +32,9 @@ public static class RtfExporter
         foreach (var (pageIndex, _) in report.Pages.Select((p, i) => (i, p)))
         {
             cancellationToken.ThrowIfCancellationRequested();
-            // Each page measures from the top margin; the first \sb is the distance from it to the
-            // first line.
-            double previous = page.Margins.Top;
+            // Each page measures from the top edge (the document top margin is zero); the first \sb
+            // is the distance from it to the first line.
+            double previous = 0;
             var lines = ExportLayout.Lines(report.Pages[pageIndex].Elements.Where(e => e is not LayoutLine and not LayoutBox));
 
             for (var l = 0; l < lines.Count; l++)
