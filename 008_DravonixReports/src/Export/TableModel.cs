@@ -182,7 +182,7 @@ internal static class ExportLayout
     {
         int index = 0;
         for (int i = 0; i < model.Columns.Count; i++)
-            if (model.Columns[i] <= x + ColumnTolerance) index = i;
+            if (model.Columns[i] <= x) index = i;
         return index;
     }
 
