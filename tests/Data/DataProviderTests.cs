@@ -197,4 +197,13 @@ public sealed class DataProviderTests : IDisposable
         var error = Assert.Throws<NotSupportedException>(() => DataProviders.For(Connection("Nope")));
         Assert.Equal("Motor desconocido en la conexión «Prueba»: Nope", error.Message);
     }
+
+    [Fact]
+    public async Task Csv_comma_decimals_are_not_read_as_thousands()
+    {
+        var file = Path.Combine(_dir, "ventas.csv");
+        File.WriteAllText(file, "cliente;total\nAna;10,5\nLuis;20\n");
+        var rows = await Query(Connection("ExcelCsv", ("File", file)), "hoja1", 15m);
+        Assert.Equal("10,5", rows.Rows[0]["total"]);
+    }
 }

@@ -142,6 +142,41 @@ public sealed class DataDialogsTests : IDisposable
         Assert.Equal(["id", "nombre", "ciudad", "pedidos_id", "cliente_id", "total"], source.Fields.Select(f => f.Name));
     }
 
+    [Fact]
+    public async Task Link_tables_gives_a_table_added_after_a_removal_its_own_alias()
+    {
+        var vm = new LinkTablesViewModel(new ReportDocument { Connections = [Tienda()] });
+        await Until(() => vm.AvailableTables.Count == 2 && !vm.IsBusy);
+        foreach (var name in new[] { "clientes", "pedidos" })
+        {
+            vm.SelectedAvailable = vm.AvailableTables.Single(t => t.Name == name);
+            await vm.AddTableCommand.ExecuteAsync(null);
+        }
+        vm.SelectedTable = vm.Tables[0];
+        vm.RemoveTableCommand.Execute(null);
+        vm.SelectedAvailable = vm.AvailableTables.Single(t => t.Name == "clientes");
+        await vm.AddTableCommand.ExecuteAsync(null);
+
+        Assert.Equal(2, vm.Tables.Select(t => t.Alias).Distinct().Count());
+    }
+
+    [Fact]
+    public async Task New_connection_saves_the_fields_of_a_query_edited_after_trying_it()
+    {
+        var document = new ReportDocument();
+        var vm = new ConnectionViewModel(document);
+        vm.SelectedEngine = vm.Engines.Single(e => e.Info.Engine == DbEngine.Sqlite);
+        vm.Fields.Single(f => f.IsFile).Value = _db;
+        vm.SourceName = "datos";
+        vm.Query = "SELECT * FROM clientes";
+        await vm.TryQueryCommand.ExecuteAsync(null);
+
+        vm.Query = "SELECT id, total FROM pedidos";
+        await vm.AddCommand.ExecuteAsync(null);
+
+        Assert.Equal(["id", "total"], Assert.Single(document.DataSources).Fields.Select(f => f.Name));
+    }
+
     private MainWindowViewModel ReportOnClientes(IDesignerDialogs dialogs)
     {
         var vm = new MainWindowViewModel(new UserSettings()) { Dialogs = dialogs };

@@ -116,4 +116,16 @@ public sealed class PreviewTests : IDisposable
         input.SelectedChoice = input.Choices[1];
         Assert.Equal("Sur", input.GetValue());
     }
+
+    [Fact]
+    public void Ticked_report_options_stay_ticked_when_the_query_list_arrives()
+    {
+        var report = ReportDocument.CreateBlank("Prueba", PaperKind.Letter);
+        report.Parameters.Add(new ReportParameter { Name = "Region", AllowMultiple = true, DefaultValue = "Norte", Options = [new ParameterOption { Value = "Norte" }] });
+        var input = new ParameterPromptViewModel(report, null).Inputs.Single();
+
+        input.ReplaceChoices([("Sur", "Sur")]);
+        Assert.Equal(["Norte"], (List<object?>)input.GetValue()!);
+    }
+
 }

@@ -55,6 +55,18 @@ public class PropertiesPanelTests
     }
 
     [Fact]
+    public void A_sql_expression_cannot_take_the_name_of_a_real_field()
+    {
+        var vm = Designer(Sales());
+        vm.AddSqlExpressionCommand.Execute(null);
+        vm.SqlExpressions[0].NameText = "Monto";
+        vm.SqlExpressions[0].NameText = "Doble";
+
+        var fields = vm.Document.DataSources[0].Fields;
+        Assert.Equal(("Monto", "Double"), (fields[0].Name, fields[0].Type));
+    }
+
+    [Fact]
     public void A_blank_formula_is_stored_as_none()
     {
         var vm = Designer(Sales());

@@ -448,4 +448,26 @@ public class ReportEngineTests
         Assert.StartsWith("Error en el control 'fVentas.Monto'",
             Assert.Throws<ReportException>(() => Run(Doc(B(BandKind.Detail, badField)), Ventas(1))).Message);
     }
+
+    [Fact]
+    public void ColumnSparkline_OfNegativeValues_StaysInsideTheControl()
+    {
+        var footer = B(BandKind.ReportFooter, new SparklineControl { Name = "mini", Kind = SparklineKind.Column, ValueField = "Ventas.Monto", Width = 40, Height = 10 });
+        footer.HeightMm = 10;
+        var report = Run(Doc(footer), Ventas(3).Select(v => v with { Monto = -v.Monto }).ToList());
+
+        var boxes = report.Pages[0].Elements.OfType<LayoutBox>().ToList();
+        Assert.Equal(3, boxes.Count);
+        // The footer is the page's only band, so the control spans 5..15 mm.
+        Assert.All(boxes, b => Assert.InRange(b.Y, 5, 15 - b.Height));
+    }
+
+    [Theory]
+    [InlineData("03/04/2024")]
+    [InlineData("3/4/2024")]
+    public void DateParameterDefault_ReadsDayFirst(string text)
+    {
+        var value = ParameterValues.Parse(ParameterType.Date, text);
+        Assert.Equal(4, Assert.IsType<DateTime>(value).Month);
+    }
 }

@@ -121,4 +121,32 @@ public class ExportTests : IDisposable
         Assert.Matches(new Regex("Total general.*525", RegexOptions.Singleline), text);
         if (pageMarker is not null) Assert.Equal(markers, Regex.Matches(text, Regex.Escape(pageMarker)).Count);
     }
+
+    /// <summary>DOCX and RTF write a zero top margin, so the first line's space before is its Y on the page.</summary>
+    [Theory]
+    [InlineData(ExportFormat.Docx)]
+    [InlineData(ExportFormat.Rtf)]
+    public void WordFormats_FirstLineKeepsItsDistanceFromThePageTop(ExportFormat format)
+    {
+        var top = _report.Run().Pages[0].Elements.Where(e => e is not LayoutLine and not LayoutBox).Min(e => e.Y);
+        var bytes = Export(format);
+        string? before;
+        if (format == ExportFormat.Docx)
+        {
+            using var doc = WordprocessingDocument.Open(new MemoryStream(bytes), false);
+            before = doc.MainDocumentPart!.Document.Body!.Elements<DocumentFormat.OpenXml.Wordprocessing.Paragraph>().First().ParagraphProperties!.SpacingBetweenLines!.Before!.Value;
+        }
+        else before = Regex.Match(Encoding.ASCII.GetString(bytes), @"\\sb(\d+)").Groups[1].Value;
+        Assert.Equal(Dravonix.Reports.Export.ExportLayout.Twips(top).ToString(System.Globalization.CultureInfo.InvariantCulture), before);
+    }
+
+    [Fact]
+    public void Table_ElementsWithinTheColumnToleranceShareTheAnchorsColumn()
+    {
+        var page = new LayoutPage(1);
+        page.Elements.AddRange([new LayoutText(10, 10, 20, 5, "A", new TextStyle()), new LayoutText(11.5, 20, 20, 5, "B", new TextStyle()), new LayoutText(12.5, 30, 20, 5, "C", new TextStyle())]);
+        var model = Dravonix.Reports.Export.ExportLayout.Table(new RenderedReport(new ReportDocument(), [page]), new Dravonix.Reports.Export.ExportOptions(), picturesAsCells: false);
+        Assert.Equal([0, 0, 1], model.Rows.Select(r => r.Cells.Single().Column));
+    }
+
 }

@@ -131,4 +131,13 @@ public class SkiaPageRendererTests
         var c = Pixels(page, 0, 0, 100, 140).First(p => p.C != SKColors.White).C;
         Assert.True(c.Red == c.Green && c.Green == c.Blue && c.Red > 150); // light grey, see-through
     }
+
+    [Fact]
+    public void FirstLineIndent_WithLeadingSpaces_DoesNotRepeatText()
+    {
+        // 12 mm holds one word; leading spaces must not shift the slice after the indented first line.
+        var style = new TextStyle { FirstLineIndentMm = 1 };
+        var measurer = new SkiaTextMeasurer();
+        Assert.Equal(measurer.MeasureHeight("aaaa bbbb", style, 12), measurer.MeasureHeight("    aaaa bbbb", style, 12));
+    }
 }
