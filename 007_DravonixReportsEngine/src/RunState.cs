@@ -303,10 +303,10 @@ internal sealed class RunState
         // filtro —el de la fila de un subreporte— se omite cuando el primero deja vacío el
         // resultado: sin fila principal, calcular sobre todo el subreporte sería engañoso.
         rows = SelectRecords(rows);
-        // Grupos y desglose integrado del DataView (sección 14.7): las filas se ordenan por las
+        // Grupos y desglose integrado del DataView: las filas se ordenan por las
         // claves de cada grupo en el orden de anidamiento y por los campos de orden del reporte.
         var items = SortByGroups(rows);
-        // El total de un grupo decide su lugar (sección 14.7): ahora ya están todos los valores.
+        // El total de un grupo decide su lugar: ahora ya están todos los valores.
         items = SortGroupsByTotal(items, 0);
         // Camino de perforación: el reporte resumido solo conserva las filas que pertenecen a
         // los grupos del camino — ya ordenado y agrupado por el reporte— y entrega la ventana
@@ -409,7 +409,7 @@ internal sealed class RunState
         public string OthersName { get; init; } = "Otros";
     }
 
-    // Total de grupo que decide su orden (sección 14.7): cada grupo se agrupa con los de su
+    // Total de grupo que decide su orden: cada grupo se agrupa con los de su
     // mismo nivel y nivel superior; los grupos se ordenan mayor a menor, menor a mayor o por
     // un ranking, y el que se sale del Top N se cuelga esa etiqueta hasta el final.
 
@@ -484,7 +484,7 @@ internal sealed class RunState
                         }
                         return a.Index.CompareTo(b.Index);
                     });
-                    slices.Add(hidden); // abajo, al final de su nivel (sección 14.7)
+                    slices.Add(hidden); // abajo, al final de su nivel
                 }
             }
         }
@@ -590,7 +590,7 @@ internal sealed class RunState
             items.Add(new RowItem(rows[i], keys, i));
         }
 
-        // ---- jerarquía (desglose integrado, sección 14.8) ----
+        // ---- jerarquía (desglose integrado) ----
         // Cada padre ordena a sus hijos con los criterios del grupo del hijo; el orden
         // resultante se propaga hacia abajo.
         var treeRank = new Dictionary<string, int>[_groups.Count];
@@ -746,7 +746,7 @@ internal sealed class RunState
             var firstIndex = baseIndex + start;
             var lastIndex = baseIndex + end - 1;
 
-            // Sección 14.7: «Condición de selección del grupo» — la fórmula se evalúa para cada
+            // «Condición de selección del grupo» — la fórmula se evalúa para cada
             // grupo y solo pasan los que dan verdadero; los que no, ni se agrupan ni se
             // paginan (no desplazan nada de los que sí pasan). La evaluación corre en el
             // grupo más interno, que es donde se distingue a cada uno de los vecinos.
@@ -895,7 +895,7 @@ internal sealed class RunState
         return (elements.Select(e => e with { X = e.X + sub.X, Y = e.Y + sub.Y }).ToList(), height);
     }
 
-    // Sección 14.7: «Empezar en una página nueva» deja un grupo cortado a la mitad si cabe en
+    // «Empezar en una página nueva» deja un grupo cortado a la mitad si cabe en
     // dos páginas pero no en una. Una medida exacta de lo que cuesta el grupo —encabezados,
     // filas, pies, anidados— decide el salto antes de emitir nada, sin rehacer nada a mano.
     private double MeasureGroup(List<RowItem> slice, int level, int firstIndex)
@@ -1010,7 +1010,7 @@ internal sealed class RunState
         foreach (var band in _pageHeaders.Where(PrintsOnThisPage))
             PlaceFixed(band, Context(_currentRow, _allRows, _currentIndex));
         _bodyTop = _cursorY;
-        // Sección 14.7: repetir encabezado del grupo — las bandas marcadas de todos los grupos
+        // Repetir encabezado del grupo — las bandas marcadas de todos los grupos
         // abiertos se reimprimen al tope de cada página del cuerpo
         // (_pages.Count > 1: la página 1 nunca recibe repeticiones).
         if (_pages.Count > 1 && _openGroups.Count > 0)
@@ -1057,7 +1057,7 @@ internal sealed class RunState
         StartPage();
     }
 
-    // Ancho de página partido en columnas sobre las bandas detail (sección 14.7): cada
+    // Ancho de página partido en columnas sobre las bandas detail: cada
     // columna aporta el alto de su sección y la banda mide lo que crezca la más alta.
     private double SectionWidth(Band band)
     {
@@ -1094,7 +1094,7 @@ internal sealed class RunState
             if (Flag(band.ResetPageNumberAfter, band.ResetPageNumberAfterFormula, band, ctx, "Reiniciar número de página después")) _resetAtNextPage = true;
             return;
         }
-        // Página nueva antes de que la propia cuente como ocupada (sección 14.7):
+        // Página nueva antes de que la propia cuente como ocupada:
         // banderas de la banda, más el salto que dejó pendiente el registro anterior.
         bool pageBreak = Flag(band.NewPageBefore, band.NewPageBeforeFormula, band, ctx, "Nueva página antes");
         // A break only happens when the page already has body, so a forced or requested break
@@ -1348,7 +1348,7 @@ internal sealed class RunState
                         if (box.EndBand is not { Length: > 0 })
                             elements.Add(new LayoutBox(box.X, box.Y, box.Width, box.Height, box.CornerRadiusMm, box.BorderWidthMm, box.BorderColor, box.FillColor));
                         break;
-                    case ShapeControl shape: // figuras de la tira (sección 9.7)
+                    case ShapeControl shape: // figuras de la tira
                         elements.Add(new LayoutShape(shape.X, shape.Y, shape.Width, shape.Height,
                             shape.Kind, shape.BorderWidthMm, shape.BorderColor, shape.FillColor));
                         break;
@@ -1450,7 +1450,7 @@ internal sealed class RunState
                         elements.AddRange(tocElements);
                         groupExtent = Math.Max(toc.Height, tocY - toc.Y);
                         break;
-                    case TableControl tableCtl: // sección 10.5
+                    case TableControl tableCtl:
                         var (tableElements, tableHeight) = BuildTable(tableCtl, ctx);
                         elements.AddRange(tableElements);
                         groupExtent = tableHeight;
@@ -1509,7 +1509,7 @@ internal sealed class RunState
                 throw new ReportException($"Error en el control '{ctl.Name}' de la banda '{band.Name}': {e.Message}", e);
             }
         }
-        // Sección 9.4: la sección no imprime nada cuando todos sus campos quedan vacíos:
+        // La sección no imprime nada cuando todos sus campos quedan vacíos:
         // campos sin valor o fórmula sin resultado.
         if (band.SuppressIfEmpty && hasFields && allDegenerate)
             return null;
@@ -1535,7 +1535,7 @@ internal sealed class RunState
         return (elements, height);
     }
 
-    // Sección 9.8: PDF externo. El contenido puede venir del diseño (una sola página) o
+    // PDF externo. El contenido puede venir del diseño (una sola página) o
     // de una fórmula que devuelve la página actual, útil para PDFs variables por registro.
     // El renderizador externo se consulta una sola vez por plantilla y página incrustada.
 
@@ -1678,7 +1678,7 @@ internal sealed class RunState
             inner = inner[..colon].Trim();
         }
         if (inner.Length == 0) return original;
-        // {PageNumber} y {TotalPageCount} se resuelven al cerrar el reporte (sección 8.3).
+        // {PageNumber} y {TotalPageCount} se resuelven al cerrar el reporte.
         switch (inner.ToUpperInvariant())
         {
             case "PAGENUMBER": return PageNumberToken;
@@ -1700,7 +1700,7 @@ internal sealed class RunState
     }
 
     // ============================================================
-    //  Tablas genéricas (sección 10.5)
+    //  Tablas genéricas
     // ============================================================
 
     // Cada celda se mide en el ancho de su columna y la más alta da el alto de la fila.
@@ -1832,7 +1832,7 @@ internal sealed class RunState
             _page.Elements.Add(element with { X = element.X + left, Y = element.Y + offsetY, Band = band });
     }
 
-    // PageNumber·TotalPageCount se resuelven al cerrar el reporte (sección 8.3): el total
+    // PageNumber·TotalPageCount se resuelven al cerrar el reporte: el total
     // cuenta las páginas de cada segmento de numeración.
     private void ReplacePageTokens()
     {

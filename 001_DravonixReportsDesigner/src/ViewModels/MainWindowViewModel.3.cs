@@ -14,7 +14,7 @@ namespace Dravonix.Reports.Designer.ViewModels;
 /// <summary>
 /// ViewModel del diseñador al estilo del ReportDesigner de Crystal/Encore:
 /// caja de herramientas a la izquierda, lienzo de páginas al centro, árbol
-/// de campos y propiedades a la derecha. Fase 2: controles, bandas y explorador.
+/// de campos y propiedades a la derecha.
 /// </summary>
 public partial class MainWindowViewModel : ObservableObject
 {

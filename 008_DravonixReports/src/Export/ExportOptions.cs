@@ -4,7 +4,7 @@ using Dravonix.Reports.Expressions;
 namespace Dravonix.Reports.Export;
 
 /// <summary>
-/// Options shared by every exporter (section 67.2). <see cref="DataOnly"/> strips the
+/// Options shared by every exporter. <see cref="DataOnly"/> strips the
 /// repeated page decorations so spreadsheet and CSV exports carry only the report's data.
 /// </summary>
 public sealed class ExportOptions

@@ -4,7 +4,7 @@ using SkiaSharp;
 
 namespace Dravonix.Reports.Export;
 
-/// <summary>PDF export through the shared SkiaSharp renderer (section 67.2), so pixel shapes and pixel charts carry over, and then PDF signature fields.</summary>
+/// <summary>PDF export through the shared SkiaSharp renderer, so pixel shapes and pixel charts carry over, and then PDF signature fields.</summary>
 public static class PdfExporter
 {
     /// <summary>

@@ -4,7 +4,7 @@ using SkiaSharp;
 
 namespace Dravonix.Reports.Export;
 
-/// <summary>Per-page PNG/image export (section 67.2).</summary>
+/// <summary>Per-page PNG/image export.</summary>
 public static class PngExporter
 {
     public static void ExportPage(RenderedReport report, int pageIndex, Stream output, int dpi = 150, string? watermark = null)

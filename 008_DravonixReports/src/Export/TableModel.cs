@@ -6,7 +6,7 @@ using SkiaSharp;
 namespace Dravonix.Reports.Export;
 
 /// <summary>
-/// The text-table model the spreadsheet exporters rebuild (section 67.2): content
+/// The text-table model the spreadsheet exporters rebuild: content
 /// elements line up in rows and columns and runs appear in reading order across the
 /// whole document, with every page stacked below the previous one.
 /// </summary>
@@ -48,7 +48,7 @@ internal sealed class TableModel
     public double ColumnWidth(int column) => Math.Max(2.0, (column + 1 < Columns.Count ? Columns[column + 1] : RightEdge) - Columns[column]);
 }
 
-/// <summary>Everything the spreadsheet and the CSV exporters share (section 67.2).</summary>
+/// <summary>Everything the spreadsheet and the CSV exporters share.</summary>
 internal static class ExportLayout
 {
     /// <summary>Slack that keeps materials on the same baseline group into one exported row.</summary>
