@@ -1,7 +1,7 @@
 namespace Dravonix.Reports.Expressions;
 
 /// <summary>
-/// A counted for loop: `for $i = From to To [step S] do ... end for`.
+/// A counted for loop: `For i := From To To [Step S] Do statement`.
 /// </summary>
 public sealed record class ForExpr(
 	VarExpr Variable,

@@ -1,8 +1,8 @@
 namespace Dravonix.Reports.Expressions;
 
 /// <summary>
-/// A statement marker such as `#remove if ...`, `#highlight '...'`,
-/// `#recolor '...'`, `#ignore`, or `#include query …`.
+/// A statement marker: `WhilePrintingRecords`, `WhileReadingRecords`,
+/// `BeforeReadingRecords` or `EvaluateAfter(...)`.
 /// </summary>
 public sealed record class MarkerExpr(
 	string Name,

@@ -1,7 +1,7 @@
 namespace Dravonix.Reports.Expressions;
 
 /// <summary>
-/// A range expression `from .. to` producing a sequence of integers.
+/// A range expression `From To To`, evaluated to a range value holding both ends.
 /// </summary>
 public sealed record class RangeExpr(
 	Expr From,

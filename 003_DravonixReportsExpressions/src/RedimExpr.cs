@@ -1,7 +1,7 @@
 namespace Dravonix.Reports.Expressions;
 
 /// <summary>
-/// A `redim [preserve] $Name(N)` statement that changes an array's
+/// A `Redim [Preserve] Name[N]` statement that changes an array's
 /// length, optionally keeping the existing elements.
 /// </summary>
 public sealed record class RedimExpr(

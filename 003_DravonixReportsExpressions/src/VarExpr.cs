@@ -6,11 +6,6 @@ namespace Dravonix.Reports.Expressions;
 /// these at analysis time.</summary>
 /// <param name="Name">
 /// The variable name that indexes into the current variable scope.
-/// The Dax variable name must start with underscore.<br />
-/// The PowerBI prepends a leading underscore internally when transmitting the variable, so the
-/// dummy parameters for all variables must always start with an underscore. It is up to the
-/// <see cref="IReportModel" /> implementation to convert visible variable name to dummy parameter
-/// name and vice versa in <c>GET /$expr</c> and <c>POST /$value</c> endpoints.
 /// </param>
 /// <param name="Scope">The scope the variable belongs to. Must match the declaration site.</param>
 /// <param name="Type">The static type of variable. Must match the declaration site.</param>

@@ -1,8 +1,8 @@
 namespace Dravonix.Reports.Expressions;
 
 /// <summary>
-/// A while loop: `while Cond do ... end while`,
-/// or a do-while loop: `do ... while Cond`.
+/// A while loop: `While Cond Do statement`,
+/// or a do-while loop: `Do statement While Cond`.
 /// </summary>
 public sealed record class WhileExpr(
 	Expr Condition,
