@@ -836,25 +836,25 @@ public static class FormulaParser
             if (Current.Kind == TokenKind.LeftParen)
             {
                 _pos++;
-                var llamarable = new List<Expr>();
+                var arguments = new List<Expr>();
                 if (Current.Kind != TokenKind.RightParen)
                 {
                     var saved = _noRange;
                     // Call arguments are delimited too, so ranges are allowed in them. With no
                     // arguments there is nothing to reset.
                     _noRange = 0;
-                    llamarable.Add(ParseExpression());
+                    arguments.Add(ParseExpression());
                     while (Current.Kind == TokenKind.Comma)
                     {
                         _pos++;
-                        llamarable.Add(ParseExpression());
+                        arguments.Add(ParseExpression());
                     }
 
                     _noRange = saved;
                 }
 
                 Expect(TokenKind.RightParen, $"Falta cerrar el paréntesis de {token.Text}().");
-                return new CallExpr(token.Text, llamarable, token.Line, token.Column);
+                return new CallExpr(token.Text, arguments, token.Line, token.Column);
             }
 
             // After variables and calls come specials, then functions without arguments, then the
