@@ -1369,9 +1369,9 @@ internal sealed class RunState
                         _breakAfterBand = true;
                         break;
                     case CrossTabControl cross: // tabla cruzada
-                        var (ctX, ctHeight) = CrossTabLayout.Build(cross, ctx, Culture, ParseReference);
-                        elements.AddRange(ctX);
-                        groupExtent = Math.Max(cross.Height, ctHeight);
+                        var (crossElements, crossHeight) = CrossTabLayout.Build(cross, ctx, Culture, ParseReference);
+                        elements.AddRange(crossElements);
+                        groupExtent = Math.Max(cross.Height, crossHeight);
                         break;
                     case ChartControl chart: // gráfico: vector, desde los campos sin calcular
                         elements.AddRange(ChartLayout.Build(chart, ctx, Culture, ParseReference));
