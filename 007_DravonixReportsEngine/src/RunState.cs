@@ -72,7 +72,7 @@ internal sealed class RunState
     // «padre» — el grupo de nivel superior que las contiene—, más que un grupo pase de página.
     private readonly List<GroupBookmark> _bookmarks = new();
     private readonly Dictionary<TextualControl, string> _lastPrinted = new(ReferenceEqualityComparer.Instance);
-    private readonly List<System.ValueTuple<GroupLevel, RowContext>> _openGroups = new();
+    private readonly List<(GroupLevel, RowContext)> _openGroups = new();
     private int _currentIndex = -1;
     private int _groupNumber;
     private int _column;
@@ -82,7 +82,7 @@ internal sealed class RunState
     private double _hierarchyIndent;
     private double _rowTop; // arriba de la fila del rejillado en curso
     private double _rowHeight;
-    private readonly List<System.ValueTuple<ReportAlert, Expr>> _alerts = new();
+    private readonly List<(ReportAlert, Expr)> _alerts = new();
     private readonly Dictionary<string, (string Name, string Message, int Count)> _alertsTriggered =
         new(StringComparer.OrdinalIgnoreCase);
     private readonly Dictionary<string, (CustomFunction Function, List<string> Parameters, Expr Body)> _functions =
@@ -90,7 +90,7 @@ internal sealed class RunState
     private int _functionDepth;
     // Filtro heredado cuando esta ejecución es un subreporte: registros que no pasan se
     // descartan antes de calcular totales o emitir detalle.
-    private readonly IReadOnlyList<System.ValueTuple<Expr, object?>>? _linkFilter;
+    private readonly IReadOnlyList<(Expr, object?)>? _linkFilter;
     // Camino de perforación: valores de las claves de cada grupo que la fila debe seguir para
     // imprimirse; las bandas marcadas «ocultar al perforar» solo imprimen con el vacío.
     private readonly IReadOnlyList<string>? _drillPath;
@@ -139,7 +139,7 @@ internal sealed class RunState
 
     public RunState(ReportDocument doc, ReportData data, ReportRunOptions options, CancellationToken ct,
         IReadOnlyList<int>? knownTotals, Dictionary<string, object?>? sharedVariables = null,
-        IReadOnlyList<System.ValueTuple<Expr, object?>>? linkFilter = null)
+        IReadOnlyList<(Expr, object?)>? linkFilter = null)
     {
         _knownTotals = knownTotals;
         SharedVariables = sharedVariables ?? new Dictionary<string, object?>(StringComparer.OrdinalIgnoreCase);
@@ -570,7 +570,7 @@ internal sealed class RunState
 
     private List<RowItem> SortByGroups(IReadOnlyList<object?> rows)
     {
-        var sorts = new List<System.ValueTuple<Expr, bool>>();
+        var sorts = new List<(Expr, bool)>();
         foreach (var field in _doc.SortFields.Where(f => !string.IsNullOrWhiteSpace(f.Field)))
         {
             try { sorts.Add((ParseReference(field.Field), field.Descending)); }
@@ -834,7 +834,7 @@ internal sealed class RunState
     }
 
     // Se ejecuta el subreporte con sus fuentes propias y se toma su primer segmento: lo que ve.
-    private System.ValueTuple<List<LayoutElement>, double> RunSubreport(SubreportControl sub, RowContext ctx)
+    private (List<LayoutElement>, double) RunSubreport(SubreportControl sub, RowContext ctx)
     {
         if (!_subreports.TryGetValue(sub, out var report))
         {
@@ -1166,7 +1166,7 @@ internal sealed class RunState
     // Contenida CanGrow/CanShrink: cada control mide su alto necesario según lo que trae
     // y la banda se ajusta con el envolvente.
     internal static double Reflow(Band band,
-        List<System.ValueTuple<ReportControl, int, int, double>> placed,
+        List<(ReportControl, int, int, double)> placed,
         List<LayoutElement> elements)
     {
         // Moves controls down when something above them grew, and returns the band height. Each
@@ -1260,7 +1260,7 @@ internal sealed class RunState
         var allDegenerate = true;
         // The flag is reset per build, so only a page-break control in this band sets it.
         _breakAfterBand = false;
-        var placed = new List<System.ValueTuple<ReportControl, int, int, double>>(band.Controls.Count);
+        var placed = new List<(ReportControl, int, int, double)>(band.Controls.Count);
         foreach (var ctl in band.Controls)
         {
             try
@@ -1705,19 +1705,14 @@ internal sealed class RunState
 
     // Cada celda se mide en el ancho de su columna y la más alta da el alto de la fila.
     // Un prefijo «>» o «^» alinea la celda a la derecha o al centro.
-    private System.ValueTuple<List<LayoutElement>, double> BuildTable(TableControl table, RowContext ctx)
+    private (List<LayoutElement>, double) BuildTable(TableControl table, RowContext ctx)
     {
         var elements = new List<LayoutElement>();
         List<double> widths;
         if (table.ColumnWidths.Count != 0)
             widths = table.ColumnWidths.ToList();
         else
-        {
-            var widthList = new List<double>(1);
-            System.Runtime.InteropServices.CollectionsMarshal.SetCount(widthList, 1);
-            System.Runtime.InteropServices.CollectionsMarshal.AsSpan(widthList)[0] = table.Width;
-            widths = widthList;
-        }
+            widths = [table.Width];
         var fit = widths.Sum();
         // Only a shortfall is corrected, by widening the last column. Example: widths 30 and 40 in
         // a 100 mm table make the last column 70. Wider column sets are not trimmed.
@@ -1727,7 +1722,7 @@ internal sealed class RunState
         {
             var row = table.Rows[r];
             var header = r == 0 && table.HeaderRow;
-            var cells = new List<System.ValueTuple<double, double, string, TextStyle>>();
+            var cells = new List<(double, double, string, TextStyle)>();
             var x = table.X;
             var rowHeight = row.HeightMm;
             for (var c = 0; c < widths.Count; c++)
