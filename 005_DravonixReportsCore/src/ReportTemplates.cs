@@ -226,9 +226,8 @@ public static class ReportTemplates
         ]));
 
         var body = Body(d);
-        string S = source;
 
-        // In the interpolated texts below, "{{{S}.Field}}" emits a literal brace, the source name
+        // In the interpolated texts below, "{{{source}.Field}}" emits a literal brace, the source name
         // and another literal brace. For source "Ccf" it yields "{Ccf.CodigoGeneracion}" for the
         // report engine to fill. The two boxes are each body/2 - 2 wide with a 4 mm gap between
         // them. The identification text ends at body - 30, which leaves 4 mm before the 24 mm QR
@@ -254,16 +253,16 @@ public static class ReportTemplates
                 new TextControl
                 {
                     Name = "identificacion", X = body / 2 + 4, Y = 14, Width = body / 2 - 34, Height = 24, TextFormat = TextFormat.Html,
-                    Text = $"<b>Código de generación:</b> {{{S}.CodigoGeneracion}}<br/><b>Número de control:</b> {{{S}.NumeroControl}}" +
-                           $"<br/><b>Sello de recepción:</b> {{{S}.SelloRecepcion}}<br/><b>Fecha de emisión:</b> {{{S}.FechaEmision:dd/MM/yyyy HH:mm}}",
+                    Text = $"<b>Código de generación:</b> {{{source}.CodigoGeneracion}}<br/><b>Número de control:</b> {{{source}.NumeroControl}}" +
+                           $"<br/><b>Sello de recepción:</b> {{{source}.SelloRecepcion}}<br/><b>Fecha de emisión:</b> {{{source}.FechaEmision:dd/MM/yyyy HH:mm}}",
                     Style = new TextStyle { FontSizePt = 7.5 }
                 },
-                new BarcodeControl { Name = "qr", Symbology = BarcodeSymbology.QrCode, ValueExpression = "{" + S + ".UrlConsulta}", ShowText = false,
+                new BarcodeControl { Name = "qr", Symbology = BarcodeSymbology.QrCode, ValueExpression = "{" + source + ".UrlConsulta}", ShowText = false,
                     X = body - 26, Y = 14, Width = 24, Height = 24 },
                 new TextControl { Name = "receptor", Y = 41, Width = body, Height = 10, CanGrow = true, TextFormat = TextFormat.Html,
-                    Text = $"<b>RECEPTOR:</b> {{{S}.ClienteNombre}} · <b>Documento:</b> {{{S}.ClienteDocumento}}" +
-                           (includeIva ? " · <b>NRC:</b> {" + S + ".ClienteNrc}" : "") + $"<br/><b>Dirección:</b> {{{S}.ClienteDireccion}}" +
-                           (related ? $"<br/><b>Documento relacionado:</b> {{{S}.DocumentoRelacionado}}" : ""),
+                    Text = $"<b>RECEPTOR:</b> {{{source}.ClienteNombre}} · <b>Documento:</b> {{{source}.ClienteDocumento}}" +
+                           (includeIva ? " · <b>NRC:</b> {" + source + ".ClienteNrc}" : "") + $"<br/><b>Dirección:</b> {{{source}.ClienteDireccion}}" +
+                           (related ? $"<br/><b>Documento relacionado:</b> {{{source}.DocumentoRelacionado}}" : ""),
                     Style = Normal }
             ]
         };
@@ -287,10 +286,10 @@ public static class ReportTemplates
         footer.Controls.Add(new LineControl { Name = "linea", Height = 0, Width = body, StrokeWidthMm = 0.3 });
         // The amount in words sums the same Total field as the TOTAL A PAGAR figure, so both show
         // the same amount. Its width of body - 70 stops it 2 mm short of the labels at body - 68.
-        footer.Controls.Add(new TextControl { Name = "letras", Text = $"Son: {{NumeroALetras(Sum({{{S}.Total}}))}}", Y = 2, Width = body - 70, Height = 10,
+        footer.Controls.Add(new TextControl { Name = "letras", Text = $"Son: {{NumeroALetras(Sum({{{source}.Total}}))}}", Y = 2, Width = body - 70, Height = 10,
             CanGrow = true, Style = new TextStyle { FontSizePt = 8, Italic = true } });
         footer.Controls.Add(new TextControl { Name = "lSuma", Text = "Sumas:", X = body - 68, Y = 2, Width = 38, Height = 5, Style = new TextStyle { FontSizePt = 8.5, Align = TextAlign.Right } });
-        footer.Controls.Add(new FieldControl { Name = "suma", Source = S + ".VentaGravada", Summary = RunningSummary.Sum, X = body - 30, Y = 2, Width = 30, Height = 5, Style = Money() });
+        footer.Controls.Add(new FieldControl { Name = "suma", Source = source + ".VentaGravada", Summary = RunningSummary.Sum, X = body - 30, Y = 2, Width = 30, Height = 5, Style = Money() });
         // Rows in the totals column are 5.5 mm apart: Sumas at 2, IVA at 7.5 when present, then
         // TOTAL at 7.5 or 13. The band heights 26 and 32 follow from this, with the note ending at
         // 19.5 or 25 mm.
@@ -298,11 +297,11 @@ public static class ReportTemplates
         if (includeIva)
         {
             footer.Controls.Add(new TextControl { Name = "lIva", Text = "13 % IVA:", X = body - 68, Y = rowY, Width = 38, Height = 5, Style = new TextStyle { FontSizePt = 8.5, Align = TextAlign.Right } });
-            footer.Controls.Add(new FieldControl { Name = "iva", Source = S + ".Iva", Summary = RunningSummary.Sum, X = body - 30, Y = rowY, Width = 30, Height = 5, Style = Money() });
+            footer.Controls.Add(new FieldControl { Name = "iva", Source = source + ".Iva", Summary = RunningSummary.Sum, X = body - 30, Y = rowY, Width = 30, Height = 5, Style = Money() });
             rowY += 5.5;
         }
         footer.Controls.Add(new TextControl { Name = "lTotal", Text = "TOTAL A PAGAR:", X = body - 68, Y = rowY, Width = 38, Height = 6, Style = new TextStyle { FontSizePt = 9.5, Bold = true, Align = TextAlign.Right } });
-        footer.Controls.Add(new FieldControl { Name = "total", Source = S + ".Total", Summary = RunningSummary.Sum, X = body - 30, Y = rowY, Width = 30, Height = 6,
+        footer.Controls.Add(new FieldControl { Name = "total", Source = source + ".Total", Summary = RunningSummary.Sum, X = body - 30, Y = rowY, Width = 30, Height = 6,
             Style = new TextStyle { FontSizePt = 9.5, Bold = true, Align = TextAlign.Right, Number = new NumberFormat { Decimals = 2, CurrencySymbol = "$" } } });
         footer.Controls.Add(new TextControl { Name = "nota", Text = "Consulte la validez de este documento en el portal del Ministerio de Hacienda con el código QR.",
             Y = rowY + 8, Width = body, Height = 4, Style = Small });
