@@ -327,18 +327,18 @@ public partial class MainWindowViewModel : ObservableObject
 
     /// <summary>Paso del zoom con +: el siguiente de los porcentajes habituales.</summary>
     [RelayCommand]
-    private void ZoomIn() => Zoom = ZoomSteps.FirstOrDefault(z => z > Zoom + 0.001, 4.0);
+    private void ZoomIn() => Zoom = ZoomSteps.FirstOrDefault(z => z > Zoom + 0.001, MaxZoom);
 
     /// <summary>Paso del zoom con −: el anterior de los porcentajes habituales.</summary>
     [RelayCommand]
-    private void ZoomOut() => Zoom = ZoomSteps.LastOrDefault(z => z < Zoom - 0.001, 0.5);
+    private void ZoomOut() => Zoom = ZoomSteps.LastOrDefault(z => z < Zoom - 0.001, MinZoom);
 
     /// <summary>Vuelve al 100 %.</summary>
     [RelayCommand]
     private void ZoomReset() => Zoom = 1;
 
     /// <summary>Zoom multiplicado por un factor (rueda y atajos), con el mismo rango.</summary>
-    public void ZoomBy(double factor) => Zoom = Math.Round(Math.Clamp(Zoom * factor, 0.5, 4), 2);
+    public void ZoomBy(double factor) => Zoom = Math.Round(Math.Clamp(Zoom * factor, MinZoom, MaxZoom), 2);
 
     /// <summary>Muestra u oculta la cuadrícula.</summary>
     [RelayCommand]

@@ -392,7 +392,7 @@ public partial class MainWindowViewModel : ObservableObject
         get => Math.Round(Zoom * 100);
         // The value is rounded and clamped to 50–400 %: 137.6 gives a zoom of 1.38, and 1000 gives
         // 4.
-        set => Zoom = Math.Clamp(Math.Round(value) / 100d, 0.5, 4d);
+        set => Zoom = Math.Clamp(Math.Round(value) / 100d, MinZoom, MaxZoom);
     }
 
     /// <summary>Programa la reconstrucción del árbol del reporte de forma diferida.</summary>
