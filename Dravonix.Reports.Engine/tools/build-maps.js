@@ -2,7 +2,7 @@
 // countries (public domain) as served by the npm package world-atlas, with Spanish names from
 // i18n-iso-countries. Not part of the build. Run it from a scratch folder outside the repo:
 //   npm install world-atlas@2 topojson-client@3 i18n-iso-countries@7
-//   NODE_PATH=$PWD/node_modules node /path/to/build-maps.js /path/to/007_DravonixReportsEngine/src/Maps/maps.json.gz
+//   NODE_PATH=$PWD/node_modules node /path/to/build-maps.js /path/to/Dravonix.Reports.Engine/src/Maps/maps.json.gz
 // Shape read by MapCatalog.Load:
 //   { "<map>": { "title": s, "regions": [ { "k": key, "n": [names], "p": [[lon,lat,…] rings] } ] } }
 const fs = require("fs");
