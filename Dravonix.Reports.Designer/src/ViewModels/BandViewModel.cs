@@ -33,7 +33,7 @@ public partial class BandViewModel : ObservableObject
         Model = band;
         ContentWidthMm = contentWidthMm;
         // The scale is 3 px per mm, the same factor HeightPx uses. Example: 190 mm gives 570 px.
-        ContentWidth = contentWidthMm * 3;
+        ContentWidth = contentWidthMm * DesignScale.PxPerMm;
         foreach (var ctrl in band.Controls)
         {
             // The wrappers follow the order of band.Controls. This class fills the collection only
@@ -121,7 +121,7 @@ public partial class BandViewModel : ObservableObject
     /// With a 12 px floor, a band of 4 mm or less still draws as a visible strip. Example: 10 mm
     /// gives 30 px, and 2 mm gives 12 px.
     /// </summary>
-    public double HeightPx => System.Math.Max(12, Model.HeightMm * 3);
+    public double HeightPx => System.Math.Max(12, Model.HeightMm * DesignScale.PxPerMm);
 
     public MeasureUnit Unit => DesignScale.Unit;
 

@@ -20,18 +20,18 @@ public partial class ControlViewModel(MainWindowViewModel owner, BandViewModel b
 
     // ---------- Representación visual (mm → píxeles con escala 3px/mm) ----------
 
-    public Thickness Position => new(Model.X * 3, Model.Y * 3, 0, 0);
+    public Thickness Position => new(Model.X * DesignScale.PxPerMm, Model.Y * DesignScale.PxPerMm, 0, 0);
 
     /// <summary>
     /// The canvas draws 3 px per mm, so a 50 mm wide control is 150 px. Size is never below 4 px,
     /// so a control with zero width or height still has an area on the canvas.
     /// </summary>
-    public double WidthPx => Math.Max(4, Model.Width * 3);
-    public double HeightPx => Math.Max(4, Model.Height * 3);
+    public double WidthPx => Math.Max(4, Model.Width * DesignScale.PxPerMm);
+    public double HeightPx => Math.Max(4, Model.Height * DesignScale.PxPerMm);
 
     // Tamaño de la fuente en el editor, en mm reales (el diseñador escala 1 mm = 3 px).
     public double FontSizePx => Model is TextualControl t
-        ? Math.Max(7, Units.PointsToMm(t.Style.FontSizePt) * 3) : 11;
+        ? Math.Max(7, Units.PointsToMm(t.Style.FontSizePt) * DesignScale.PxPerMm) : 11;
 
     // Bold real en el diseñador.
     public bool IsBoldText => Model is TextualControl { Style.Bold: true };
