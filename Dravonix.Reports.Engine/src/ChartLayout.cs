@@ -64,10 +64,10 @@ internal static class ChartLayout
             if (!series.Contains(serVal, comparer)) series.Add(serVal);
             // Every lookup and insert goes through NullSafe.Box; both sides must wrap the key the
             // same way or a null category or series is never found again.
-            if (!data.TryGetValue(NullSafe.Box(catVal), out var row2))
-                data[NullSafe.Box(catVal)] = row2 = new Dictionary<object, Accumulator>(new NullSafe(comparer));
-            if (!row2.TryGetValue(NullSafe.Box(serVal), out var acc))
-                row2[NullSafe.Box(serVal)] = acc = new Accumulator();
+            if (!data.TryGetValue(NullSafe.Box(catVal), out var bySeries))
+                data[NullSafe.Box(catVal)] = bySeries = new Dictionary<object, Accumulator>(new NullSafe(comparer));
+            if (!bySeries.TryGetValue(NullSafe.Box(serVal), out var acc))
+                bySeries[NullSafe.Box(serVal)] = acc = new Accumulator();
             acc.Add(raw, culture);
             // The category total runs over every row of the category regardless of series, so with
             // Avg it is the average of all its rows, not a sum of the series cells.

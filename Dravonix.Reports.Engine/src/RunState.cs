@@ -1188,10 +1188,10 @@ internal sealed class RunState
         var end = new double[controls.Count];
         for (var start = 0; start < controls.Count; start++)
         {
-            var end2 = start + 1;
-            while (end2 < controls.Count && Math.Abs(controls[end2].Item1.Y - controls[start].Item1.Y) < 0.5) end2++;
+            var rowEnd = start + 1;
+            while (rowEnd < controls.Count && Math.Abs(controls[rowEnd].Item1.Y - controls[start].Item1.Y) < 0.5) rowEnd++;
             double shift = double.MinValue;
-            for (var i = start; i < end2; i++)
+            for (var i = start; i < rowEnd; i++)
             {
                 var c = controls[i].Item1;
                 var top = c.Y; var held = false; var on = double.MinValue;
@@ -1217,14 +1217,14 @@ internal sealed class RunState
             }
             // If nothing above pushes this row, it keeps its design Y.
             if (shift == double.MinValue) shift = controls[start].Item1.Y;
-            for (var k = start; k < end2; k++)
+            for (var k = start; k < rowEnd; k++)
             {
                 layout[k] = shift + (controls[k].Item1.Y - controls[start].Item1.Y);
                 end[k] = layout[k] + controls[k].Item4;
             }
             // The outer loop adds one, so the next pass starts at the first control of the
             // following row.
-            start = end2 - 1;
+            start = rowEnd - 1;
         }
         double bottom = double.MinValue, tallest = double.MinValue;
         for (var i = 0; i < controls.Count; i++)

@@ -75,14 +75,14 @@ public static class SkiaPageRenderer
         // The bars stay at least 1 unit tall even when the text band fills the field.
         var barHeight = MathF.Max(1, rect.Height - textHeight);
         // For example, 95 modules across 38 mm gives 0.4 mm per module.
-        var module2 = rect.Width / linear.Modules.Length;
+        var moduleWidth = rect.Width / linear.Modules.Length;
         var i = 0;
         while (i < linear.Modules.Length)
         {
             if (!linear.Modules[i]) { i++; continue; }
             var start = i;
             while (i < linear.Modules.Length && linear.Modules[i]) i++;
-            canvas.DrawRect(rect.Left + start * module2, rect.Top, (i - start) * module2, barHeight, paint);
+            canvas.DrawRect(rect.Left + start * moduleWidth, rect.Top, (i - start) * moduleWidth, barHeight, paint);
         }
         if (barcode.ShowText)
         {

@@ -25,9 +25,9 @@ public partial class MainWindowViewModel : ObservableObject
                 // primera fuente que tenga alguno (antes quedaba fijo en
                 // "Datos.Campo" y el registro no existía si el informe usaba
                 // otro nombre de fuente).
-                var srcF = Document.DataSources.FirstOrDefault(d => d.Fields.Count > 0);
+                var withFields = Document.DataSources.FirstOrDefault(d => d.Fields.Count > 0);
                 // When no data source has any field, a fixed placeholder name is used instead.
-                var first = srcF is null ? "Datos.Campo" : $"{srcF.Name}.{srcF.Fields[0].Name}";
+                var first = withFields is null ? "Datos.Campo" : $"{withFields.Name}.{withFields.Fields[0].Name}";
                 return (new FieldControl { Source = first, Width = 40, Height = 5 }, "fld");
             case ToolKind.Formula:
                 if (Document.Formulas.Count == 0)
