@@ -1166,7 +1166,7 @@ internal sealed class RunState
     // Contenida CanGrow/CanShrink: cada control mide su alto necesario según lo que trae
     // y la banda se ajusta con el envolvente.
     internal static double Reflow(Band band,
-        List<(ReportControl, int, int, double)> placed,
+        List<(ReportControl Control, int First, int End, double Height)> placed,
         List<LayoutElement> elements)
     {
         // Moves controls down when something above them grew, and returns the band height. Each
@@ -1176,7 +1176,7 @@ internal sealed class RunState
         // design gap to them. Example: A sits at Y=0, is 5 mm tall and grows to 12 mm; B starts at
         // Y=7, 2 mm below A's design bottom, so B moves to 14.
         if (placed.Count == 0) return band.HeightMm;
-        var controls = placed.OrderBy(p => p.Item1.Y).ToList();
+        var controls = placed.OrderBy(p => p.Control.Y).ToList();
 
         bool Overlaps(ReportControl a, ReportControl b)
             => a.X < b.X + b.Width - 1e-2 && b.X < a.X + a.Width - 1e-2;
@@ -1189,15 +1189,15 @@ internal sealed class RunState
         for (var start = 0; start < controls.Count; start++)
         {
             var rowEnd = start + 1;
-            while (rowEnd < controls.Count && Math.Abs(controls[rowEnd].Item1.Y - controls[start].Item1.Y) < 0.5) rowEnd++;
+            while (rowEnd < controls.Count && Math.Abs(controls[rowEnd].Control.Y - controls[start].Control.Y) < 0.5) rowEnd++;
             double shift = double.MinValue;
             for (var i = start; i < rowEnd; i++)
             {
-                var c = controls[i].Item1;
+                var c = controls[i].Control;
                 var top = c.Y; var held = false; var on = double.MinValue;
                 for (var p = 0; p < start; p++)
                 {
-                    var q = controls[p].Item1;
+                    var q = controls[p].Control;
                     var qEnd = q.Y + q.Height;
                     if (qEnd > top + 1e-2 || !Overlaps(q, c)) continue;
                     // A control above does not push if another control sits fully between the two
@@ -1206,7 +1206,7 @@ internal sealed class RunState
                     var supported = false;
                     for (var s = 0; s < start && !supported; s++)
                     {
-                        var other = controls[s].Item1;
+                        var other = controls[s].Control;
                         supported = s != p && other.Y >= qEnd - 1e-2 && other.Y + other.Height <= top + 1e-2
                                     && Overlaps(other, c) && Overlaps(other, q);
                     }
@@ -1216,11 +1216,11 @@ internal sealed class RunState
                 if (held) shift = Math.Max(shift, on);
             }
             // If nothing above pushes this row, it keeps its design Y.
-            if (shift == double.MinValue) shift = controls[start].Item1.Y;
+            if (shift == double.MinValue) shift = controls[start].Control.Y;
             for (var k = start; k < rowEnd; k++)
             {
-                layout[k] = shift + (controls[k].Item1.Y - controls[start].Item1.Y);
-                end[k] = layout[k] + controls[k].Item4;
+                layout[k] = shift + (controls[k].Control.Y - controls[start].Control.Y);
+                end[k] = layout[k] + controls[k].Height;
             }
             // The outer loop adds one, so the next pass starts at the first control of the
             // following row.
@@ -1260,7 +1260,7 @@ internal sealed class RunState
         var allDegenerate = true;
         // The flag is reset per build, so only a page-break control in this band sets it.
         _breakAfterBand = false;
-        var placed = new List<(ReportControl, int, int, double)>(band.Controls.Count);
+        var placed = new List<(ReportControl Control, int First, int End, double Height)>(band.Controls.Count);
         foreach (var ctl in band.Controls)
         {
             try
