@@ -252,6 +252,7 @@ public partial class ParameterInput : ObservableObject
         // Ticks and the selection are read before Clear, which drops the choice objects. They are
         // restored by value after the rebuild.
         var checkedValues = Choices.Where(c => c.IsChecked).Select(c => c.Value).ToList();
+        bool WasChecked(object? value) => checkedValues.Any(v => Evaluator.Compare(v, value, Culture) == 0);
         object? selected = SelectedChoice?.Value;
         // This keeps the restored selection from setting off dependent reloads again.
         _loading = true;
@@ -265,7 +266,7 @@ public partial class ParameterInput : ObservableObject
                 optionValue,
                 string.IsNullOrEmpty(option.Description) ? option.Value : option.Value + " — " + option.Description)
             {
-                IsChecked = checkedValues.Any(v => Evaluator.Compare(v, optionValue, Culture) == 0),
+                IsChecked = WasChecked(optionValue),
             });
         }
 
@@ -273,7 +274,7 @@ public partial class ParameterInput : ObservableObject
         {
             var choice = new ParameterChoice(this, value, text)
             {
-                IsChecked = checkedValues.Any(v => Evaluator.Compare(v, value, Culture) == 0),
+                IsChecked = WasChecked(value),
             };
             Choices.Add(choice);
         }
