@@ -145,15 +145,19 @@ public static class ReportWizard
         // between the group and report footers.
         band.Controls.Add(new LineControl { Name = "linea" + band.Name, Width = width, Height = 0, StrokeWidthMm = 0.2 });
         // The label spans the columns before the first totalled one, less 1 mm: a first total at
-        // index 3 with 30 mm columns gives 89 mm. It is at least one column wide, and never below
-        // 20 mm.
-        double labelWidth = sums.Count > 0 ? Math.Max(column, sums.Min(f => fields.IndexOf(f)) * column) - 1 : width;
+        // index 3 with 30 mm columns gives 89 mm, never below 20 mm. When the first column is
+        // totalled the label has the whole width and the totals print on a line below it, in a
+        // band 5 mm taller.
+        int first = sums.Count > 0 ? sums.Min(f => fields.IndexOf(f)) : -1;
+        double labelWidth = first > 0 ? first * column - 1 : width;
+        double totalsY = first == 0 ? 6.5 : 1.5;
+        if (first == 0) band.HeightMm += 5;
         band.Controls.Add(new TextControl { Name = "etiqueta" + band.Name, Text = label, Y = 1.5, Width = Math.Max(20, labelWidth), Height = 5,
             Style = new TextStyle { FontSizePt = fontSize, Bold = true } });
         foreach (string f in sums)
         {
             int index = fields.IndexOf(f);
-            band.Controls.Add(new FormulaControl { Name = "total" + f + band.Name, FormulaName = "Total_" + f, X = index * column, Y = 1.5, Width = column - 1, Height = 5,
+            band.Controls.Add(new FormulaControl { Name = "total" + f + band.Name, FormulaName = "Total_" + f, X = index * column, Y = totalsY, Width = column - 1, Height = 5,
                 Style = new TextStyle { FontSizePt = fontSize, Bold = true, Align = TextAlign.Right, Number = new NumberFormat { Decimals = 2 } } });
         }
     }

@@ -58,6 +58,18 @@ public class ReportBuildersTests
     }
 
     [Fact]
+    public void Wizard_prints_a_first_column_total_below_its_label()
+    {
+        var doc = Sales(("Monto", "Decimal"), ("Cliente", "String"));
+        ReportWizard.Build(doc, new ReportWizardOptions { Source = "Ventas", Fields = ["Monto", "Cliente"], SumFields = ["Monto"] });
+
+        var footer = doc.Bands.Single(b => b.Kind == BandKind.ReportFooter);
+        var label = footer.Controls.OfType<TextControl>().Single();
+        var total = footer.Controls.OfType<FormulaControl>().Single();
+        Assert.True(label.Y + label.Height <= total.Y && total.Y + total.Height <= footer.HeightMm);
+    }
+
+    [Fact]
     public void Wizard_turns_the_page_when_columns_do_not_fit()
     {
         // Ten 20 mm columns need 200 mm; a Letter page with 15 mm margins has 185.9.
