@@ -121,7 +121,15 @@ public class DravonixReportTests : IDisposable
     [Fact]
     public void SavedData_RoundTripsThroughTheOrpt_AndServesTheRunWithoutTheDatabase()
     {
-        var first = DravonixReport.FromDocument(SampleReport.Create(_db));
+        var document = SampleReport.Create(_db);
+        // A subreport's source is saved in the main report too, and read back from there.
+        document.Bands[^1].Controls.Add(new SubreportControl { Name = "sub", Y = 86, Width = 100, Height = 4, Report = new ReportDocument
+        {
+            MainDataSource = "Mayores",
+            DataSources = [new ReportDataSourceDef { Name = "Mayores", Connection = "Db", Query = "SELECT 'Mayor ' || Cliente AS Nombre FROM Ventas WHERE Monto > 100" }],
+            Bands = [new Band { Name = "D", Kind = BandKind.Detail, HeightMm = 4, Controls = [new FieldControl { Name = "n", Source = "Mayores.Nombre", Width = 50, Height = 4 }] }],
+        } });
+        var first = DravonixReport.FromDocument(document);
         first.Run();
         first.SaveLoadedDataInDocument();
         var json = OrptSerializer.Serialize(first.Document);
@@ -133,6 +141,7 @@ public class DravonixReportTests : IDisposable
         var rendered = second.Run();
         Assert.Equal(["Épsilon", "Alfa", "Beta", "Delta", "Gamma"], Clients(rendered));
         Assert.Contains("525", Texts(rendered));
+        Assert.Contains("Mayor Gamma", Texts(rendered));
         Assert.Empty(second.LoadedTables);
     }
 
