@@ -95,18 +95,5 @@ public partial class MainWindow : Window, IDesignerDialogs
         return button;
     }
 
-    /// <summary>Applies a translated value to a property, binding it when the translation is live.</summary>
-    private static void SetTranslated(AvaloniaObject target, AvaloniaProperty property, string key, IServiceProvider services)
-    {
-        // TranslateExtension yields either a binding or a plain value. A binding has to go through
-        // Bind so the property follows it, because SetValue would store the binding object itself
-        // instead of the translated text.
-        var value = new TranslateExtension(key).ProvideValue(services);
-        if (value is IBinding binding)
-            target.Bind(property, binding);
-        else
-            target.SetValue(property, value);
-    }
-
     #endregion
 }
