@@ -5,7 +5,6 @@ using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
-using Dravonix.Reports.Designer.Localization;
 using Dravonix.Reports.Designer.Services;
 
 namespace Dravonix.Reports.Designer.Views;
